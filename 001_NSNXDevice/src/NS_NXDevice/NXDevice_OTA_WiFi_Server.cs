@@ -1,0 +1,346 @@
+namespace NS_NXDevice
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Linq;
+	using System.Text;
+	using System.Net;
+	using System.Net.Sockets;
+	using System.Threading;
+
+	using NS_NXDevice;
+
+
+	/// <summary>
+	/// Same command protocol as the client class but owns a listener as well; reads still go
+	/// through its own outgoing socket.
+	/// </summary>
+	public class NXDevice_OTA_WiFi_Server : NXDevice_OTA_Base
+	{
+        public string errorMsg { get; set; }
+		AsynchronousSocketListener asyncSocketlistener = null;
+		//----
+		//---
+		//This is the socket that connect to another device ( ex. arduino ). 
+		// This object can also Send and Receive dat via the async method.
+		//Any incomming data will be appended to an internal buffer that is owned by
+		// Socket object.
+		Socket nxBTClientSocketStream = null;
+		public bool isError = false;
+
+        // This keep track of multiple block get parameters that is in play.
+		NXMultiBlockParameterItem multiBlockParameterItem = null;
+
+		Thread BTClient_SocketStreamThread = null;
+
+		// The following allows the multiple block get to be done asynchronously.
+		public event OnMultiBlocksAsync_CompletedEvent OnMultiBlocksAsync_CompletedEvent_Handler = null;
+		public delegate void OnMultiBlocksAsync_CompletedEvent(Object sender, OnMultiBlocksAsync_CompletedEventArgs e);
+		public class OnMultiBlocksAsync_CompletedEventArgs : EventArgs
+		{
+			public NXMultiBlockParameterItem multiBlockParameterItem = null;
+		}
+
+		public event OnMultiBlocksAsync_ProgressEvent OnMultiBlocksAsync_ProgressEvent_Handler = null;
+		public delegate void OnMultiBlocksAsync_ProgressEvent(Object sender, OnMultiBlocksAsync_ProgressEventArgs e);
+		public class OnMultiBlocksAsync_ProgressEventArgs : EventArgs
+		{
+			public int BlockCountReceived = 0;
+		}
+		//--
+		public NXDevice_OTA_WiFi_Server()
+        {
+			// The listener is created here but only listens after ServerStart is called.
+			asyncSocketlistener = new AsynchronousSocketListener();
+		}
+		/// <summary>
+		/// Disposes only the listener; the connected socket is left open.
+		/// </summary>
+		public override void nxDispose()
+		{
+			if (asyncSocketlistener != null)
+			{
+				asyncSocketlistener.Dispose();
+				asyncSocketlistener = null;
+			}
+		}
+		public void ServerStart()
+		{
+			asyncSocketlistener.ServerStart();
+		}
+		public bool ConnectionOpen(string nxIPAddress, int portNumber)
+		{
+			try
+			{
+                // Create an IP Address Encoding    
+                IPAddress ipAddress = System.Net.IPAddress.Parse(nxIPAddress);
+                byte[] localhostAsBytes = ipAddress.GetAddressBytes();
+
+                // Establish the remote endpoint for the socket.    
+                IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);
+
+                // Create a TCP/IP socket.  
+                nxBTClientSocketStream = new Socket(AddressFamily.InterNetwork,
+                    SocketType.Stream, ProtocolType.Tcp);
+
+                nxBTClientSocketStream.ReceiveBufferSize = 8192;
+                nxBTClientSocketStream.SendBufferSize = 8192;
+
+				// Connect the socket to the remote endpoint. Catch any errors.    
+				try
+				{
+					nxBTClientSocketStream.Connect(remoteEP);
+
+					Console.WriteLine("Socket connected to {0}", nxBTClientSocketStream.RemoteEndPoint.ToString());
+				}
+				catch (ArgumentNullException ane)
+				{
+					isError = true;
+					Console.WriteLine("ArgumentNullException : {0}", errorMsg = ane.ToString());
+				}
+				catch (SocketException se)
+				{
+					isError = true;
+					Console.WriteLine("SocketException : {0}", errorMsg = se.ToString());
+				}
+				catch (Exception e)
+				{
+					isError = true;
+					Console.WriteLine("Unexpected exception : {0}", errorMsg = e.ToString());
+				}
+			}
+			catch (Exception exMsg)
+			{
+				isError = true;
+				Console.WriteLine(errorMsg = exMsg.ToString());
+			}
+
+			// isError is never reset, so one failure makes every later ConnectionOpen return
+			// false.
+			return !isError;
+		}
+		//--
+
+		//--
+
+		// Called by the base class....
+		public override void nxSendBytes(byte[] byteData)
+		{
+			try
+			{ 
+				// Send the data to the remote device.
+				nxBTClientSocketStream.BeginSend(byteData, 0, byteData.Length, 0,new AsyncCallback(SendCallback),nxBTClientSocketStream);
+			}
+			catch (SocketException se)
+			{
+				isError = true;
+				Console.WriteLine("SocketException : {0}", errorMsg = se.ToString());
+			}
+			catch (Exception e)
+			{
+				isError = true;
+				Console.WriteLine("Unexpected exception : {0}", errorMsg = e.ToString());
+			}
+		}
+
+		private void SendCallback(IAsyncResult ar)
+		{
+			try
+			{ 
+				// Retrieve the socket from the state object.    
+				Socket client = (Socket)ar.AsyncState;
+
+				// Complete sending the data to the remote device.    
+				int bytesSent = client.EndSend(ar);
+			}
+			catch (Exception e)
+			{
+				Console.WriteLine(e.ToString());
+			}
+		}
+
+		public override void nxDBase_WriteLine(string solvitraMsg)
+		{
+			byte[] bufferData;
+
+			bufferData = Encoding.ASCII.GetBytes(solvitraMsg);
+			nxSendBytes(bufferData);
+
+		}
+
+		//---- Reading Barrier : Only Server can read  data ----// 
+		//------------------------------------------------------//
+		public override void nxReadBytes(byte[] byteData)
+		{
+		}
+
+		//---- Reading External device  ----// 
+		//---------------------------------//
+		public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
+		{
+			uint dataBlockAddress = 999;
+			nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
+			Thread.Sleep(50);
+			// Polls with no timeout; the null check below cannot protect this loop, which runs
+			// first.
+			while (nxBTClientSocketStream.Available == 0)
+			{
+				Thread.Sleep(50);
+			}
+
+			if (nxBTClientSocketStream != null)
+			{
+				int totalBytesCount_Received = 0;
+				int bytesCount_Received = 0;
+				byte[] rxBuffer = new byte[513];
+				
+
+				while ((bytesCount_Received = nxBTClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+				{
+					bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
+					totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
+						bytesCount_Received, SocketFlags.None);
+
+				}
+
+				fmi = NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.ByteArrayToObject(rxBuffer);
+			}
+		}
+		//--
+		public override void nxGet_FirmwareVersion(ref string msg)
+		{
+			nxDBase_SendCmd_GetFirmwareVersion();
+			Thread.Sleep(50);
+			while (nxBTClientSocketStream.Available == 0)
+			{
+				Thread.Sleep(50);
+			}
+
+			if (nxBTClientSocketStream != null)
+			{
+				int nRxDataBytes = 0;
+				int byteArrayLen = 0;
+				// Only 64 bytes are read; a longer version reply stays on the socket and corrupts
+				// the next request's reply.
+				byte[] rxBuffer = new byte[64];
+
+				while ((byteArrayLen = nxBTClientSocketStream.Available) > 0 && nRxDataBytes < rxBuffer.Length)
+				{
+					byteArrayLen = Math.Min(byteArrayLen, rxBuffer.Length - nRxDataBytes);
+					nRxDataBytes += nxBTClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
+				}
+
+				msg = Encoding.ASCII.GetString(rxBuffer);
+			}
+		}
+		//---
+
+		public override void nxGet_FileList_MetaData(ref List<NX_File_MetaData_Item> fmiList)
+		{
+			if (nxBTClientSocketStream != null)
+			{
+				fmiList = new List<NX_File_MetaData_Item>();
+				for (int fileListCount = 0; fileListCount < 20; fileListCount++)
+				{
+					uint startBlockAddress = nxDBase_GetFile_StartBlockAddress(fileListCount);
+					nxDBase_SendCmd_GetDataBlock(startBlockAddress, 1);
+					Thread.Sleep(50);
+					while (nxBTClientSocketStream.Available == 0)
+					{
+						Thread.Sleep(50);
+					}
+
+					int totalBytesCount_Received = 0;
+					int bytesCount_Received = 0;
+					byte[] rxBuffer = new byte[512];
+
+					while ((bytesCount_Received = nxBTClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+					{
+						bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
+						totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
+							bytesCount_Received, SocketFlags.None);
+					}
+
+					NX_FILE_METADATA_STRUCT_ITEM fmi = NXBufferOverlayHelper<NX_FILE_METADATA_STRUCT_ITEM>.ByteArrayToObject(rxBuffer);
+					// Only the block fields are copied; the date and time fields keep their
+					// defaults here, unlike the client.
+					NX_File_MetaData_Item nxFile_MetaData_Item = new NX_File_MetaData_Item()
+					{
+						BlockLabel = fmi.BlockLabel,
+						BlockAddressOf_File = fmi.BlockAddressOf_File,
+						DataBlockCount = fmi.DataBlockCount,
+						FileUsedCount = fmi.FileUsedCount
+					};
+
+					fmiList.Add(nxFile_MetaData_Item);
+				}
+			}
+		}
+		public void nxGet_MultiBlocksAsync(uint dataBlockAddress, uint BlockCount)
+		{
+			if (nxBTClientSocketStream != null)
+			{
+				multiBlockParameterItem = new NXMultiBlockParameterItem(dataBlockAddress, BlockCount);
+
+				// Any previous streaming thread is not stopped, so two threads can read the same
+				// socket and split the data between them.
+				BTClient_SocketStreamThread = new Thread(new ThreadStart(NXDeviceStreamingThread));
+				BTClient_SocketStreamThread.Start();
+
+				nxDBase_SendCmd_GetDataBlock(dataBlockAddress, BlockCount);
+			}
+		}
+		//---
+		// DeviceStreamingThread
+		private void NXDeviceStreamingThread()
+		{
+			int byteBufferSize = 0;
+
+			// This is the number of bytes we exected to recieve...
+			int expectedNumberOf_BytesToBeReceived = multiBlockParameterItem.Get_ExpectedNumberOfBytes();
+
+			int nRxDataBytes = 0;
+
+			//These are the number of blocks that we dot end the progress for....
+			int blockCountProgressDelim_Threshold = 1;
+			int blockCnt_ProgressDelim_Inc = 10;
+			if (multiBlockParameterItem.BlockCount < 250)
+				blockCnt_ProgressDelim_Inc = 10;
+			else if (multiBlockParameterItem.BlockCount < 1000)
+				blockCnt_ProgressDelim_Inc = 20;
+			else
+				blockCnt_ProgressDelim_Inc = 50;
+
+			int blockCntProgress = 0;
+
+			// Loop this thread until all the data has been received....
+			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length)
+			{
+				byteBufferSize = Math.Min(nxBTClientSocketStream.Available, multiBlockParameterItem.rxBuffer.Length - nRxDataBytes);
+				if (byteBufferSize > 0)
+				{
+					nRxDataBytes += nxBTClientSocketStream.Receive(multiBlockParameterItem.rxBuffer, nRxDataBytes,
+						byteBufferSize, SocketFlags.None);
+					blockCntProgress = nRxDataBytes / 512;
+                    // Fires only when the whole-block count is an exact multiple of the current
+                    // threshold, so thresholds are easily skipped. The event reports the
+                    // threshold, not the blocks actually received.
+                    if(blockCntProgress % blockCountProgressDelim_Threshold == 0)
+                    {
+						if (OnMultiBlocksAsync_ProgressEvent_Handler != null)
+							OnMultiBlocksAsync_ProgressEvent_Handler(this,
+								new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = blockCountProgressDelim_Threshold });
+
+						blockCountProgressDelim_Threshold += blockCnt_ProgressDelim_Inc;
+                    }
+				}
+			}
+
+			// Also raised when the loop ends on a full buffer, so completion does not prove every
+			// expected byte arrived.
+			if (OnMultiBlocksAsync_CompletedEvent_Handler != null) 
+				OnMultiBlocksAsync_CompletedEvent_Handler(this, new OnMultiBlocksAsync_CompletedEventArgs() { multiBlockParameterItem = multiBlockParameterItem });
+		}
+
+	}
+}
