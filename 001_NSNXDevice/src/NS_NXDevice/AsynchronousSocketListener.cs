@@ -59,7 +59,7 @@ namespace NS_NXDevice
         public void ServerStart()
         {
             IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
-            IPAddress myIPAddress = ipHostInfo.AddressList[3];
+            IPAddress myIPAddress = ipHostInfo.AddressList.First(a => a.ToString().Contains(NXDevice_Settings.ListenerHostAddress));
             DispatchServerMsg(string.Format("Local Host ipAddress:{0}", myIPAddress));
             DispatchServerMsg(string.Format("Local Host PortNo:{0}", thePortNo));
 

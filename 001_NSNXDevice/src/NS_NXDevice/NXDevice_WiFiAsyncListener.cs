@@ -93,7 +93,7 @@ namespace NS_NXDevice
             for(int i=0; i< ipHostInfo.AddressList.Length;i++)
             {
                 string myip = ipHostInfo.AddressList[i].ToString();
-                if (myip.Contains("192.168"))
+                if (myip.Contains(NXDevice_Settings.ListenerHostAddress))
                 {
                     myIndex = i;
                     break;

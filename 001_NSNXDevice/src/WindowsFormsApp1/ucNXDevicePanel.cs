@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Net.Sockets;
 using System.IO;
 using NS_NXDevice;
-using NS_FILE_IO;
 
 namespace WindowsFormsApp1
 {
@@ -55,7 +54,7 @@ namespace WindowsFormsApp1
                 nxDeviceWiFi.nxClientSocketStream.Receive(dummy);
             }
 
-            ConnectionString = "TO BE DONE";
+            ConnectionString = nxDeviceWiFi.nxClientSocketStream.RemoteEndPoint.ToString();
 
             // This method can be called from a non-UI thread, and DisplayMessage touches controls,
             // so marshal the call.
@@ -145,7 +144,7 @@ namespace WindowsFormsApp1
                 string fwVerison = "";
      
                 if (nxDeviceWiFi != null)
-                    nxDeviceWiFi.nxDBase_SendCmd_Format_SdCard();
+                    nxDeviceWiFi.nxFormat_SdCard(ref fwVerison);
 
                 DisplayMessage(fwVerison);
             }
@@ -157,7 +156,7 @@ namespace WindowsFormsApp1
             string fwVerison = "";
 
             if (nxDeviceWiFi != null)
-                nxDeviceWiFi.nxGet_FirmwareVersion(ref fwVerison);
+                nxDeviceWiFi.nxDevice_Set_Cmd_Mode(ref fwVerison);
 
             DisplayMessage(fwVerison);
 
@@ -359,9 +358,9 @@ namespace WindowsFormsApp1
         private void buttonHotSpotConnect_Click(object sender, EventArgs e)
         {
 
-            // This is the fixed address the device takes when it runs its own hotspot, reached on
-            // port 80.
-            String HotSpotModeAddress = "192.168.4.1";
+            // The address the device takes when it runs its own hotspot (setting "HotSpotAddress"),
+            // reached on port 80.
+            String HotSpotModeAddress = System.Configuration.ConfigurationManager.AppSettings["HotSpotAddress"] ?? "192.168.4.1";
             Boolean rc = client.ConnectionOpen(HotSpotModeAddress, 80);
 
             DisplayMessageHotSpot("Connection to " + HotSpotModeAddress + ": " + (rc ? "Succeded" : "Failed"));
