@@ -71,7 +71,7 @@ namespace NS_NXDevice
                 producerListener.Bind(localEndPoint);
                 producerListener.Listen(maxConnections);
                 DispatchServerMsg("Now accepting Client connections ...");
-                producerListener.BeginAccept(StateObject.BufferSize,
+                producerListener.BeginAccept(
                     new AsyncCallback(NewConnectionAcceptCallback), producerListener);
             }
 
@@ -122,7 +122,10 @@ namespace NS_NXDevice
                 Socket listener = (Socket)ar.AsyncState;
                 StateObject deviceState = new StateObject();
                 //Completes a pending asynchronous connection attempt
-                Socket remoteClientSocket = listener.EndAccept(out deviceState.buffer, out deviceState.bytesRead, ar);
+                // Under Mono, BeginAccept with a receive size accepts only once per listener, so the first
+                // message is received after a plain accept.
+                Socket remoteClientSocket = listener.EndAccept(ar);
+                deviceState.bytesRead = remoteClientSocket.Receive(deviceState.buffer);
                 deviceState.workSocket = remoteClientSocket;
                 
                 deviceState.sb.Append(Encoding.ASCII.GetString(deviceState.buffer, 0, deviceState.bytesRead));
@@ -155,7 +158,7 @@ namespace NS_NXDevice
                     StateObjectShutDown(deviceState);
                     DispatchServerMsg(string.Format("UNKNOWN DEVICE:{0}", firstMsg));
 
-                    listener.BeginAccept(StateObject.BufferSize,
+                    listener.BeginAccept(
                     new AsyncCallback(NewConnectionAcceptCallback), listener);
                     return;
                 }
@@ -163,7 +166,7 @@ namespace NS_NXDevice
                 stateObjectList.Add(deviceState);
                 DispatchServerMsg(string.Format("Device-{0}: {1}", deviceState.deviceMAC_ADDRESS, firstMsg));
 
-                listener.BeginAccept(StateObject.BufferSize,
+                listener.BeginAccept(
                     new AsyncCallback(NewConnectionAcceptCallback), listener);
                 DispatchServerMsg("Accepting next Client connection ...");
 

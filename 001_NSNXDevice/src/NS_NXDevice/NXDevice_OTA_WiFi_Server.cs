@@ -262,14 +262,18 @@ namespace NS_NXDevice
 					}
 
 					NX_FILE_METADATA_STRUCT_ITEM fmi = NXBufferOverlayHelper<NX_FILE_METADATA_STRUCT_ITEM>.ByteArrayToObject(rxBuffer);
-					// Only the block fields are copied; the date and time fields keep their
-					// defaults here, unlike the client.
 					NX_File_MetaData_Item nxFile_MetaData_Item = new NX_File_MetaData_Item()
 					{
 						BlockLabel = fmi.BlockLabel,
 						BlockAddressOf_File = fmi.BlockAddressOf_File,
 						DataBlockCount = fmi.DataBlockCount,
-						FileUsedCount = fmi.FileUsedCount
+						FileUsedCount = fmi.FileUsedCount,
+						year = fmi.year,
+						mon = fmi.mon,
+						day = fmi.day,
+						hour = fmi.hour,
+						min = fmi.min,
+						sec = fmi.sec
 					};
 
 					fmiList.Add(nxFile_MetaData_Item);

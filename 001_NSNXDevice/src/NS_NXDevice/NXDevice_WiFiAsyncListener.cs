@@ -114,7 +114,7 @@ namespace NS_NXDevice
                 producerListener.Bind(localEndPoint);
                 producerListener.Listen(maxConnections);
                 DispatchServerMsg("Now accepting Client connections ...");
-                producerListener.BeginAccept(NXDevice_StateObject.BufferSize,
+                producerListener.BeginAccept(
                     new AsyncCallback(NewConnectionAcceptCallback), producerListener);
             }
 
@@ -136,11 +136,14 @@ namespace NS_NXDevice
                 Socket listener = (Socket)ar.AsyncState;
                 NXDevice_StateObject deviceState = new NXDevice_StateObject();
                 //Completes a pending asynchronous connection attempt
-                Socket remoteClientSocket = listener.EndAccept(out deviceState.buffer, out deviceState.bytesToRead, ar);
+                // Under Mono, BeginAccept with a receive size accepts only once per listener, so the first
+                // message is received after a plain accept.
+                Socket remoteClientSocket = listener.EndAccept(ar);
+                deviceState.bytesToRead = remoteClientSocket.Receive(deviceState.buffer);
                 deviceState.workSocket = remoteClientSocket;
                 RaiseNewConnectionEvent(deviceState);
                 // Signal the main thread to continue.  
-                listener.BeginAccept(NXDevice_StateObject.BufferSize,
+                listener.BeginAccept(
                     new AsyncCallback(NewConnectionAcceptCallback), listener);
                 DispatchServerMsg("Accepting next Client connection ...");
 
