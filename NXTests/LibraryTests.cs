@@ -358,5 +358,26 @@ namespace NXTests
             Assert.NotNull(client.errorMsg);
             Assert.False(client.IsConnected());
         }
+        [Fact]
+        public void Overlays_FileItems_AndNameValueMessages_FollowTheirRules()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.ByteArrayToObject(new byte[43]));
+            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM { BlockLabel = "CARD", TotalFileCount = 3 };
+            byte[] record = NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.ObjectToByteArray(fs);
+            Assert.Equal(3u, NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.ByteArrayToObject(new byte[10].Concat(record).ToArray(), 10).TotalFileCount);
+            var framed = new byte[8 + record.Length];
+            framed[2] = (byte)record.Length;
+            Buffer.BlockCopy(record, 0, framed, 8, record.Length);
+            Assert.Equal("CARD", NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.BufferToObject(framed).BlockLabel);
+            framed[2] = 43;
+            Assert.Throws<ArgumentException>(() => NXBufferOverlayHelper<NX_FILE_SYSTEM_METADATA_STRUCT_ITEM>.BufferToObject(framed));
+
+            var undated = new NX_File_MetaData_Item { DataBlockCount = 7 };
+            Assert.Equal(new DateTime(2000, 1, 1), undated.NXGet_Session_DateTime_UTC());
+            Assert.Equal("3", undated.NXBGet_FileSize_KiloBytes());
+
+            var pair = new NXNET_MSG_NAME_VALUE_PAIR(new byte[] { 0x4E, 0x58, 2, 1, 5, 0, (byte)'T', (byte)'=', (byte)'2', (byte)'1', (byte)'C', 9, 9 });
+            Assert.Equal("T=21C", pair.ToString());
+        }
     }
 }
