@@ -40,6 +40,21 @@ namespace NXTests
             Assert.Equal(20u, fs.MaxFileCount);
         }
 
+        /// <summary>Firmware, file system record and file list through the transport's overrides.</summary>
+        static List<NX_File_MetaData_Item> ReadsTheCard(NXDevice_OTA_Base device, string firmware)
+        {
+            string fw = "";
+            device.nxGet_FirmwareVersion(ref fw);
+            Assert.Equal(firmware, Device.Text(fw));
+            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
+            device.nxGet_FileSystemMetaData(ref fs);
+            AssertFileSystem(fs, 2);
+            List<NX_File_MetaData_Item> list = null;
+            device.nxGet_FileList_MetaData(ref list);
+            AssertFiles(list);
+            return list;
+        }
+
         static bool Downloaded(NXMultiBlockParameterItem item, string expected)
         {
             return Encoding.ASCII.GetString(item.rxBuffer).StartsWith(expected + "\0");
@@ -195,15 +210,7 @@ namespace NXTests
             var client = new NXDevice_OTA_WiFi_Client();
             Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-OTA-4")));
             Assert.True(client.IsConnected());
-            string fw = "";
-            client.nxGet_FirmwareVersion(ref fw);
-            Assert.Equal("NX-OTA-4", Device.Text(fw));
-            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
-            client.nxGet_FileSystemMetaData(ref fs);
-            AssertFileSystem(fs, 2);
-            List<NX_File_MetaData_Item> list = null;
-            client.nxGet_FileList_MetaData(ref list);
-            AssertFiles(list);
+            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-OTA-4");
 
             var done = new BlockingCollection<NXMultiBlockParameterItem>();
             int progress = 0;
@@ -223,15 +230,7 @@ namespace NXTests
         {
             var client = new NXDevice_NxNet_WiFi_Client();
             Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-NN-4")));
-            string fw = "";
-            client.nxGet_FirmwareVersion(ref fw);
-            Assert.Equal("NX-NN-4", Device.Text(fw));
-            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
-            client.nxGet_FileSystemMetaData(ref fs);
-            AssertFileSystem(fs, 2);
-            List<NX_File_MetaData_Item> list = null;
-            client.nxGet_FileList_MetaData(ref list);
-            AssertFiles(list);
+            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-NN-4");
             byte[] block = null;
             Assert.Equal(512, client.nxGet_SingleBlock(list[0].BlockAddressOf_FileData, ref block));
             Assert.Equal(Device.FileA.Substring(0, 512), Encoding.ASCII.GetString(block));
@@ -242,15 +241,7 @@ namespace NXTests
         {
             var server = new NXDevice_OTA_WiFi_Server();
             Assert.True(server.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-SRV-4")));
-            string fw = "";
-            server.nxGet_FirmwareVersion(ref fw);
-            Assert.Equal("NX-SRV-4", Device.Text(fw));
-            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
-            server.nxGet_FileSystemMetaData(ref fs);
-            AssertFileSystem(fs, 2);
-            List<NX_File_MetaData_Item> list = null;
-            server.nxGet_FileList_MetaData(ref list);
-            AssertFiles(list);
+            List<NX_File_MetaData_Item> list = ReadsTheCard(server, "NX-SRV-4");
 
             var done = new BlockingCollection<NXMultiBlockParameterItem>();
             server.OnMultiBlocksAsync_CompletedEvent_Handler += (s, e) => done.Add(e.multiBlockParameterItem);
@@ -306,15 +297,7 @@ namespace NXTests
             Assert.True(bt.nxDeviceConnect(info));
             Assert.True(info.Authenticated);
 
-            string fw = "";
-            bt.nxGet_FirmwareVersion(ref fw);
-            Assert.Equal("NX-BT-1.0", Device.Text(fw));
-            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
-            bt.nxGet_FileSystemMetaData(ref fs);
-            AssertFileSystem(fs, 2);
-            List<NX_File_MetaData_Item> list = null;
-            bt.nxGet_FileList_MetaData(ref list);
-            AssertFiles(list);
+            List<NX_File_MetaData_Item> list = ReadsTheCard(bt, "NX-BT-1.0");
 
             var done = new BlockingCollection<NXMultiBlockParameterItem>();
             bt.OnMultiBlocksAsync_CompletedEvent_Handler += (s, e) => done.Add(e.multiBlockParameterItem);
