@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 namespace NXTests
@@ -74,11 +73,6 @@ namespace NXTests
         public static string Text(string reply)
         {
             return reply.TrimEnd('\0');
-        }
-
-        public static string Text(byte[] bytes, int count)
-        {
-            return Encoding.ASCII.GetString(bytes, 0, count);
         }
     }
 }

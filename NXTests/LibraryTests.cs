@@ -264,7 +264,7 @@ namespace NXTests
                     byte[] bytes = Encoding.ASCII.GetBytes(hello);
                     c.GetStream().Write(bytes, 0, bytes.Length);
                     var reply = new byte[256];
-                    return Device.Text(reply, c.GetStream().Read(reply, 0, reply.Length));
+                    return Encoding.ASCII.GetString(reply, 0, c.GetStream().Read(reply, 0, reply.Length));
                 }
             }
 
