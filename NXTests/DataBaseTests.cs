@@ -52,6 +52,12 @@ namespace NXTests
             var all = new List<NameValueItem>();
             table.GetAllItems(ref all);
             Assert.Equal(new[] { "lap:9", "lap:10", "driver:Ana" }, all.Select(i => i.ToString()));
+
+            // A newly made item (ID -1) is stored too.
+            table.UpdateItem(new NameValueItem { Name = "team", Value = "blue" });
+            var team = new NameValueItem { Name = "team" };
+            Assert.True(table.FindItem(team));
+            Assert.Equal("blue", team.Value);
         }
 
         [Fact]

@@ -40,8 +40,8 @@ namespace NS_NXDataBase
         }
 
         /// <summary>
-        /// An ID of 0 marks a row not yet stored, so it is inserted and sqlite-net writes the new
-        /// key back into nvi.ID. Any other ID updates the row with that key.
+        /// An ID of 0 or below (a new item has -1) marks a row not yet stored, so it is inserted and
+        /// sqlite-net writes the new key back into nvi.ID. Any other ID updates the row with that key.
         /// </summary>
         public override void UpdateItem(NameValueItem nvi)
         {
@@ -49,7 +49,7 @@ namespace NS_NXDataBase
             // calls.
             using (var db = new SQLiteConnection(dbFilePath, false))
             {
-                if (nvi.ID == 0)
+                if (nvi.ID <= 0)
                     db.Insert(nvi);
                 else
                     db.Update(nvi);

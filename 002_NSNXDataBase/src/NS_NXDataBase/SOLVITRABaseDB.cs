@@ -18,7 +18,7 @@ namespace NS_NXDataBase
         protected void CreateDB()
         {
             // Opening a connection creates the database file if it is missing.
-            var db = new SQLiteConnection(dbFilePath, false);
+            using (var db = new SQLiteConnection(dbFilePath, false)) { }
         }
 
         protected void CreateTable()

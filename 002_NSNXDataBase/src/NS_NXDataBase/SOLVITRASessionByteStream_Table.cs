@@ -51,7 +51,7 @@ namespace NS_NXDataBase
         }
 
         /// <summary>
-        /// Follows the same rule as NameValueTable: ID 0 inserts, and any other ID updates.
+        /// ID 0 (a new item) inserts, and any other ID updates.
         /// </summary>
         public override void UpdateItem(SOLVITRASessionByteStreamItem nvi)
         {
