@@ -59,6 +59,34 @@ namespace NXTests
             return port;
         }
 
+        /// <summary>A link to a listening stand-in that passes the device's replies on in 128-byte
+        /// pieces, 25 ms apart, as a slow network splits them; returns the port to connect to.</summary>
+        public static int SlowLink(int devicePort)
+        {
+            var link = new TcpListener(IPAddress.Loopback, 0);
+            link.Start();
+            new Thread(() =>
+            {
+                Socket client = link.AcceptSocket();
+                client.NoDelay = true;
+                Socket device = new TcpClient("127.0.0.1", devicePort).Client;
+                new Thread(() => Pass(client, device, 0)) { IsBackground = true }.Start();
+                Pass(device, client, 25);
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)link.LocalEndpoint).Port;
+        }
+
+        static void Pass(Socket from, Socket to, int pauseMs)
+        {
+            var piece = new byte[128];
+            try
+            {
+                for (int n; (n = from.Receive(piece)) > 0; Thread.Sleep(pauseMs))
+                    to.Send(piece, n, SocketFlags.None);
+            }
+            catch (SocketException) { }
+        }
+
         public static void WaitFor(Func<bool> condition, int seconds = 10)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);

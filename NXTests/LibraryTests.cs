@@ -4,9 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using NS_NXDevice;
 using NX_WirelessCommsLIB;
 using Xunit;
@@ -201,6 +203,17 @@ namespace NXTests
             Assert.True(done.TryTake(out var second, 20000));
             Assert.True(first.TimeoutError && second.TimeoutError);
             Assert.True(DateTime.Now - start >= TimeSpan.FromSeconds(5));
+
+            // The link closed under a download ends it as a failure, not the process.
+            var closing = new NXNET_NXDevice_WiFi_90();
+            Assert.True(closing.ConnectionOpen("127.0.0.1", port));
+            closing.OnMultiBlocksAsync_CompletedEvent_Handler += (s, e) => done.Add(e);
+            closing.nxMultiBlock_StartThreads();
+            closing.NX_Session_Download(new NXMultiBlockParameterItem(1001, 4));
+            Thread.Sleep(200);
+            closing.nxDispose();
+            Assert.True(done.TryTake(out var closed, 20000));
+            Assert.True(closed.TimeoutError);
             silent.Stop();
         }
 
@@ -270,7 +283,13 @@ namespace NXTests
 
             Assert.Equal("OK", Hello("MAC_ADDRESS=70:B3:D5:4E:58:09"));
             Assert.Equal("Welcome from the CalnoVex IntraPlanetary Cloud Server", Hello("$AMRPROD=07"));
+            Assert.Equal("Welcome from the CalnoVex IntraPlanetary Cloud Server", Hello("$AMRPROD=7"));
             Assert.Equal("", Hello("GET / HTTP/1.0"));
+            // A hello the server fails on closes that connection, and the next device is still served.
+            Assert.Equal("", Hello("MAC_ADDRESS"));
+            Assert.Equal("OK", Hello("MAC_ADDRESS=70:B3:D5:4E:58:10"));
+            // A device that hangs up is closed on the server's side too.
+            Device.WaitFor(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.LocalEndPoint.Port == 4088 && c.State == TcpState.CloseWait));
             server.nxDispose();
         }
 
@@ -310,7 +329,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void Connections_RefusedOpen_AndCloseOfAClosedSocket_ReportErrors()
+        public void Connections_RefusedOpen_AndCloseOfAClosedSocket_ReportErrors_ThenALiveDeviceConnects()
         {
             int nobody = Device.FreePort();
 
@@ -340,6 +359,75 @@ namespace NXTests
             client.ConnectionClose();
             Assert.NotNull(client.errorMsg);
             Assert.False(client.IsConnected());
+
+            int device = Device.Listen();
+            Assert.True(ota.ConnectionOpen("127.0.0.1", device));
+            Assert.True(server.ConnectionOpen("127.0.0.1", device));
+            Assert.True(nxnet.ConnectionOpen("127.0.0.1", device));
+            Assert.True(client.ConnectionOpen("127.0.0.1", device));
+
+            // Stopping a listener that never started is no error.
+            new NXDevice_WiFiAsyncListener().ServerStop();
+            new AsynchronousSocketListener().ServerStop();
+        }
+
+        [Fact]
+        public void Requests_ToADeviceThatNeverAnswers_GiveUpWithinSeconds()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            int port = ((IPEndPoint)silent.LocalEndpoint).Port;
+            var ota = new NXDevice_OTA_WiFi_Client();
+            var streaming = new NXDevice_OTA_WiFi_Client();
+            var server = new NXDevice_OTA_WiFi_Server();
+            var nxnet = new NXNET_NXDevice_WiFi_90();
+            var client = new NXDevice_NxNet_WiFi_Client();
+            Assert.True(ota.ConnectionOpen("127.0.0.1", port) && streaming.ConnectionOpen("127.0.0.1", port) && server.ConnectionOpen("127.0.0.1", port)
+                && nxnet.ConnectionOpen("127.0.0.1", port) && client.ConnectionOpen("127.0.0.1", port));
+
+            string firmware = "none", volts = "none", unconnected = "none";
+            var serverFs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
+            var clientFs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
+            var streamed = new ManualResetEventSlim();
+            streaming.OnMultiBlocksAsync_CompletedEvent_Handler += (s, e) => streamed.Set();
+            streaming.nxGet_MultiBlocksAsync(1001, 4);
+            Task asked = Task.WhenAll(
+                Task.Run(() => ota.nxGet_FirmwareVersion(ref firmware)),
+                Task.Run(() => server.nxGet_FileSystemMetaData(ref serverFs)),
+                Task.Run(() => nxnet.nxGet_BatteryVolts(ref volts)),
+                Task.Run(() => client.nxGet_FileSystemMetaData(ref clientFs)),
+                Task.Run(() => new NXDevice_OTA_WiFi_Client().nxGet_FirmwareVersion(ref unconnected)));
+            Assert.True(asked.Wait(30000));
+            Assert.True(streamed.Wait(30000));
+            Assert.Equal(("none", "none", "none", null, null), (firmware, volts, unconnected, serverFs.BlockLabel, clientFs.BlockLabel));
+            silent.Stop();
+        }
+
+        [Fact]
+        public void Replies_SplitIntoPieces_AreReadWhole_ByEveryWiFiClient()
+        {
+            var ota = new NXDevice_OTA_WiFi_Client();
+            Assert.True(ota.ConnectionOpen("127.0.0.1", Device.SlowLink(Device.Listen("--firmware", "NX-SLOW"))));
+            List<NX_File_MetaData_Item> list = ReadsTheCard(ota, "NX-SLOW");
+            byte[] block = null;
+            Assert.Equal(512, ota.nxGet_SingleBlock(list[1].BlockAddressOf_FileData, ref block));
+            Assert.Equal(Device.FileB.Substring(0, 512), Encoding.ASCII.GetString(block));
+
+            var server = new NXDevice_OTA_WiFi_Server();
+            Assert.True(server.ConnectionOpen("127.0.0.1", Device.SlowLink(Device.Listen("--firmware", "NX-SLOW"))));
+            ReadsTheCard(server, "NX-SLOW");
+
+            var client = new NXDevice_NxNet_WiFi_Client();
+            Assert.True(client.ConnectionOpen("127.0.0.1", Device.SlowLink(Device.Listen("--firmware", "NX-SLOW"))));
+            ReadsTheCard(client, "NX-SLOW");
+
+            var nxnet = new NXNET_NXDevice_WiFi_90();
+            Assert.True(nxnet.ConnectionOpen("127.0.0.1", Device.SlowLink(Device.Listen("--nxnet"))));
+            var fs = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
+            nxnet.nxGet_FileSystemMetaData(ref fs);
+            AssertFileSystem(fs, 2);
+            nxnet.nxGet_FileList_MetaData(ref list);
+            AssertFiles(list);
         }
         [Fact]
         public void Overlays_FileItems_AndNameValueMessages_FollowTheirRules()

@@ -80,6 +80,19 @@ namespace NXTests
             Thread.Sleep(200);
         }
 
+        /// <summary>A panel of its own, in a form of its own, that no device has been handed to.</summary>
+        public ucNXDevicePanel LonePanel()
+        {
+            return On(() =>
+            {
+                var form = new Form();
+                var panel = new ucNXDevicePanel();
+                form.Controls.Add(panel);
+                form.Show();
+                return panel;
+            });
+        }
+
         public void Dispose() { Do(() => Form.Close()); }
     }
 
@@ -88,6 +101,8 @@ namespace NXTests
         readonly MainWindow w;
 
         public PanelTests(MainWindow window) { w = window; }
+
+        static System.Net.Sockets.TcpClient silent;
 
         [Fact]
         public void P1_Start_OpensThePanelWithThreeTabs_AndTheListenerWaits()
@@ -102,6 +117,8 @@ namespace NXTests
         [Fact]
         public void P2_AConnectingDevice_ShowsItsFirstMessage()
         {
+            // A connection still silent about its first message does not hold up the next device.
+            silent = new System.Net.Sockets.TcpClient("127.0.0.1", 80);
             w.ConnectDevice("70:B3:D5:4E:58:02");
             Assert.Equal("MAC_ADDRESS=70:B3:D5:4E:58:02", w.Last("listBoxFileSystemMetaData"));
         }
@@ -147,6 +164,13 @@ namespace NXTests
             Assert.Equal(new[] { "File:NXCARD", "Index of Next FileItem:2", "Device Total File Count:2" }, w.Items("listBoxFileSystemMetaData").Skip(w.Items("listBoxFileSystemMetaData").Length - 3));
             w.Click("buttonListboxClear");
             Assert.Empty(w.Items("listBoxFileSystemMetaData"));
+
+            // Before any device is handed over, the device buttons show nothing from one.
+            var lonePanel = w.LonePanel();
+            w.Click("buttonGetFileSystemMetaData", lonePanel);
+            Assert.Equal("Device Total File Count:0", w.Items("listBoxFileSystemMetaData", lonePanel).Last());
+            w.Click("buttonGetFileMetaDataList_WiFi", lonePanel);
+            Assert.Empty(w.Items("listBoxFileSelect", lonePanel));
         }
 
         [Fact]
@@ -180,14 +204,7 @@ namespace NXTests
         [Fact]
         public void P9_HotSpot_ConnectVersionFileListDisconnect_AndNoDeviceFails()
         {
-            var lonePanel = w.On(() =>
-            {
-                var form = new Form();
-                var panel = new ucNXDevicePanel();
-                form.Controls.Add(panel);
-                form.Show();
-                return panel;
-            });
+            var lonePanel = w.LonePanel();
             w.Click("buttonHotSpotConnect", lonePanel);
             Assert.Equal("Connection to 127.0.0.2: Failed", w.Items("listBoxHotSpot", lonePanel).Last());
 

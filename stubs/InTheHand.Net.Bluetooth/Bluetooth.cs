@@ -171,6 +171,8 @@ namespace InTheHand.Net.Sockets
 
         public int Available { get { return tcp.Available; } }
 
+        public Socket Client { get { return tcp.Client; } }
+
         public NetworkStream GetStream() { return tcp.GetStream(); }
 
         public void Close() { tcp.Close(); }

@@ -58,16 +58,16 @@ namespace NS_NXDevice
         /// </summary>
         public void ServerStart()
         {
-            IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
-            IPAddress myIPAddress = ipHostInfo.AddressList.First(a => a.ToString().Contains(NXDevice_Settings.ListenerHostAddress));
-            DispatchServerMsg(string.Format("Local Host ipAddress:{0}", myIPAddress));
-            DispatchServerMsg(string.Format("Local Host PortNo:{0}", thePortNo));
-
-            IPEndPoint localEndPoint = new IPEndPoint(myIPAddress, thePortNo);
-            producerListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-
             try
             {
+                IPHostEntry ipHostInfo = Dns.GetHostEntry(Dns.GetHostName());
+                IPAddress myIPAddress = ipHostInfo.AddressList.First(a => a.ToString().Contains(NXDevice_Settings.ListenerHostAddress));
+                DispatchServerMsg(string.Format("Local Host ipAddress:{0}", myIPAddress));
+                DispatchServerMsg(string.Format("Local Host PortNo:{0}", thePortNo));
+
+                IPEndPoint localEndPoint = new IPEndPoint(myIPAddress, thePortNo);
+                producerListener = new Socket(myIPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+
                 producerListener.Bind(localEndPoint);
                 producerListener.Listen(maxConnections);
                 DispatchServerMsg("Now accepting Client connections ...");
@@ -90,6 +90,7 @@ namespace NS_NXDevice
             try
             {
                 isShuttingDown = true;
+                if (producerListener == null) return;
                 if (producerListener.Connected)
                 {
                     producerListener.Shutdown(SocketShutdown.Both);
@@ -117,16 +118,20 @@ namespace NS_NXDevice
         {
             if (isShuttingDown) return;
 
+            StateObject deviceState = new StateObject();
             try
             {
                 Socket listener = (Socket)ar.AsyncState;
-                StateObject deviceState = new StateObject();
+                // Accept the next device first, so nothing that goes wrong with this one stops the server.
+                listener.BeginAccept(
+                    new AsyncCallback(NewConnectionAcceptCallback), listener);
+                DispatchServerMsg("Accepting next Client connection ...");
                 //Completes a pending asynchronous connection attempt
                 // Under Mono, BeginAccept with a receive size accepts only once per listener, so the first
                 // message is received after a plain accept.
                 Socket remoteClientSocket = listener.EndAccept(ar);
-                deviceState.bytesRead = remoteClientSocket.Receive(deviceState.buffer);
                 deviceState.workSocket = remoteClientSocket;
+                deviceState.bytesRead = remoteClientSocket.Receive(deviceState.buffer);
                 
                 deviceState.sb.Append(Encoding.ASCII.GetString(deviceState.buffer, 0, deviceState.bytesRead));
                 string firstMsg = deviceState.sb.ToString();
@@ -146,7 +151,7 @@ namespace NS_NXDevice
                     DispatchServerMsg("Entering AMRPROD");
                     deviceState.sotState = StateObject.SOType.Producer;
                     int devLoc = firstMsg.IndexOf("=");
-                    deviceState.deviceMAC_ADDRESS = string.Format("AMR_Unit_{0}", firstMsg.Substring(devLoc + 1, 2).Trim());
+                    deviceState.deviceMAC_ADDRESS = string.Format("AMR_Unit_{0}", firstMsg.Substring(devLoc + 1, Math.Min(2, firstMsg.Length - devLoc - 1)).Trim());
                     DispatchServerMsg("Registered with DBConnectedProducer ");
                     Send(remoteClientSocket, WelcomeMessage);
 
@@ -157,18 +162,11 @@ namespace NS_NXDevice
                     DispatchServerMsg(string.Format("Shutting Down Device: {0}", firstMsg));
                     StateObjectShutDown(deviceState);
                     DispatchServerMsg(string.Format("UNKNOWN DEVICE:{0}", firstMsg));
-
-                    listener.BeginAccept(
-                    new AsyncCallback(NewConnectionAcceptCallback), listener);
                     return;
                 }
 
                 stateObjectList.Add(deviceState);
                 DispatchServerMsg(string.Format("Device-{0}: {1}", deviceState.deviceMAC_ADDRESS, firstMsg));
-
-                listener.BeginAccept(
-                    new AsyncCallback(NewConnectionAcceptCallback), listener);
-                DispatchServerMsg("Accepting next Client connection ...");
 
                 remoteClientSocket.BeginReceive(deviceState.buffer, 0, StateObject.BufferSize, 
                     SocketFlags.None,new AsyncCallback(RemoteClientReadCallback), deviceState) ;
@@ -183,6 +181,7 @@ namespace NS_NXDevice
             catch (SocketException soex)
             {
                 isError = true;
+                if (deviceState.workSocket != null) deviceState.workSocket.Close();
                 DispatchServerMsg("Exception from AcceptCallback Method: " + soex.ToString());
 
                 System.Console.WriteLine("SocketException : {0}", errorMsg = soex.ToString());
@@ -190,6 +189,7 @@ namespace NS_NXDevice
             catch (Exception ex)
             {
                 isError = true;
+                if (deviceState.workSocket != null) deviceState.workSocket.Close();
                 DispatchServerMsg("Exception from AcceptCallback Method: " + ex.ToString());
 
                 System.Console.WriteLine("Unexpected exception : {0}", errorMsg = ex.ToString());
@@ -217,9 +217,19 @@ namespace NS_NXDevice
                 dtStart = DateTime.Now;
                 if (deviceState.bytesRead > 0)
                 {
+                    // Keep what the device sent, and show it when device messages are displayed.
+                    content = Encoding.ASCII.GetString(deviceState.buffer, deviceState.byteCount, deviceState.bytesRead);
+                    deviceState.sb.Append(content);
+                    if (isDisplayDeviceMsg) DispatchServerMsg(string.Format("Device-{0}: {1}", deviceState.deviceMAC_ADDRESS, content));
                     // Not all data received. Get more.  
                     remoteClientSocket.BeginReceive(deviceState.buffer, deviceState.byteCount, StateObject.BufferSize - deviceState.byteCount, 
                     SocketFlags.None, new AsyncCallback(RemoteClientReadCallback), deviceState);
+                }
+                else
+                {
+                    // The device closed its connection.
+                    stateObjectList.Remove(deviceState);
+                    StateObjectShutDown(deviceState);
                 }
             }
             catch (Exception soex)

@@ -91,7 +91,7 @@ namespace NS_NXDevice
             byte[] _rawData;
             try
             {
-                Marshal.StructureToPtr(t, rawDatas, true);
+                Marshal.StructureToPtr(t, rawDatas, false);
                 _rawData = new byte[rawSize];
                 Marshal.Copy(rawDatas, _rawData, 0, rawSize);
             }

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-
+using System.Net.Sockets;
 using System.Windows.Forms;
 
 
@@ -15,6 +15,15 @@ namespace NS_NXDevice
         public virtual void nxDispose()
         {
 
+        }
+
+        /// <summary>
+        /// Waits until the socket has bytes to read. False when there is no connected socket, the
+        /// device has closed the link, or nothing arrives for 5 s.
+        /// </summary>
+        public static bool nxWaitForReply(Socket socket)
+        {
+            return socket != null && socket.Connected && socket.Poll(5000000, SelectMode.SelectRead) && socket.Available > 0;
         }
 
 

@@ -111,14 +111,9 @@ namespace NS_NXDevice
             /* firmware version <string.20> */
             nxDBase_SendCmd_GetFirmwareVersion();
 
-            // Polls every 50 ms until the first reply byte arrives. There is no timeout, so the
-            // call waits until the device answers.
+            // Waits up to 5 s for the first reply byte; without a link there is no reply.
             Thread.Sleep(50);
-            while (nxBTClient.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxBTClientSocketStream != null)
+            if (nxBTClientSocketStream != null && nxWaitForReply(nxBTClient.Client))
             {
                 /* read the response */
                 int bufferPosition = 0;
@@ -136,9 +131,7 @@ namespace NS_NXDevice
                     else
                         nxBTClientSocketStream.Read(new byte[receivedDataLen], 0, receivedDataLen);
                 }
-                // The whole 64-byte buffer is decoded, so unused space shows up as trailing NUL
-                // characters.
-                msg = Encoding.ASCII.GetString(byteRx);
+                msg = Encoding.ASCII.GetString(byteRx, 0, bufferPosition);
             }
         }
 
@@ -153,19 +146,18 @@ namespace NS_NXDevice
             nxDBase_SendCmd_GetDataBlock(FormattedDeviceFirstBlockAddress, 1);
 
             Thread.Sleep(50);
-            while (nxBTClient.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxBTClientSocketStream != null)
+            if (nxBTClientSocketStream != null && nxWaitForReply(nxBTClient.Client))
             {
                 /* read the response */
                 int bufferPosition = 0;
                 int receivedDataLen = 0;
-                byte[] byteRx = new byte[513];
+                byte[] byteRx = new byte[512];
 
-                while ((receivedDataLen = nxBTClient.Available) > 0)
+                // Reads until the whole block is in (or nothing more comes for 5 s), then drains
+                // any excess.
+                while ((bufferPosition < byteRx.Length && nxWaitForReply(nxBTClient.Client)) || nxBTClient.Available > 0)
                 {
+                    receivedDataLen = nxBTClient.Available;
                     int space = byteRx.Length - bufferPosition;
                     if (space > 0)
                         bufferPosition += nxBTClientSocketStream.Read(byteRx, bufferPosition, Math.Min(receivedDataLen, space));
@@ -194,18 +186,15 @@ namespace NS_NXDevice
                     nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
 
                     Thread.Sleep(50);
-                    while (nxBTClient.Available == 0)
-                    {
-                        Thread.Sleep(50);
-                    }
 
                     /* read the response */
                     int bufferPosition = 0;
                     int receivedDataLen = 0;
                     byte[] byteRx = new byte[512];
 
-                    while ((receivedDataLen = nxBTClient.Available) > 0)
+                    while ((bufferPosition < byteRx.Length && nxWaitForReply(nxBTClient.Client)) || nxBTClient.Available > 0)
                     {
+                        receivedDataLen = nxBTClient.Available;
                         int space = byteRx.Length - bufferPosition;
                         if (space > 0)
                             bufferPosition += nxBTClientSocketStream.Read(byteRx, bufferPosition, Math.Min(receivedDataLen, space));
@@ -285,23 +274,33 @@ namespace NS_NXDevice
             int srp = 5;
             int blockCountReceived = 0;
 
-            while (nReceived < nExpected)
+            try
             {
-                availableBytes = nxBTClient.Available;
-                if (availableBytes > 0)
+                // Ends early when nothing comes for 5 s.
+                while (nReceived < nExpected && nxWaitForReply(nxBTClient.Client))
                 {
-                    // Each read is capped by the space left in rxBuffer, which has 2048 spare
-                    // bytes past the expected length.
-                    nReceived += nxBTClientSocketStream.Read(multiBlockParameterItem.rxBuffer, nReceived, Math.Min(availableBytes, multiBlockParameterItem.rxBuffer.Length - nReceived));
-                    // Counts whole 512-byte blocks. Progress is raised only when this count is a
-                    // multiple of srp (5), which includes 0 before the first full block. The same
-                    // count can be reported by several reads.
-                    blockCountReceived = (int)(nReceived / 512);
-                    if ((blockCountReceived % srp) == 0)
+                    availableBytes = nxBTClient.Available;
+                    if (availableBytes > 0)
                     {
-                        OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs { BlockCountReceived = blockCountReceived });
+                        // Each read is capped by the space left in rxBuffer, which has 2048 spare
+                        // bytes past the expected length.
+                        nReceived += nxBTClientSocketStream.Read(multiBlockParameterItem.rxBuffer, nReceived, Math.Min(availableBytes, multiBlockParameterItem.rxBuffer.Length - nReceived));
+                        // Counts whole 512-byte blocks. Progress is raised only when this count is a
+                        // multiple of srp (5), which includes 0 before the first full block. The same
+                        // count can be reported by several reads.
+                        blockCountReceived = (int)(nReceived / 512);
+                        if ((blockCountReceived % srp) == 0)
+                        {
+                            OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs { BlockCountReceived = blockCountReceived });
+                        }
                     }
                 }
+            }
+            catch (Exception)
+            {
+                // nxDispose closed the link under the download, or the link failed: the download
+                // ends here.
+                return;
             }
 
             // A further request is sent only while the working address is below the end address.

@@ -12,8 +12,8 @@ namespace NS_NXDevice
 
 	/// <summary>
 	/// Client side of the device link over one TCP socket. Every request method sends a command,
-	/// then blocks polling Available until the device replies, so none of them may run while a
-	/// multi-block transfer thread is reading the same socket.
+	/// then waits up to 5 s for the device's reply, so none of them may run while a multi-block
+	/// transfer thread is reading the same socket.
 	/// </summary>
 	public class NXDevice_OTA_WiFi_Client : NXDevice_OTA_Base
 	{
@@ -26,8 +26,7 @@ namespace NS_NXDevice
 		// Socket object.
 		public Socket nxClientSocketStream = null;
 		/// <summary>
-		/// Set by any failure and never cleared here, so once set, later ConnectionOpen calls on
-		/// this object return false even when they connect.
+		/// Set by any failure; ConnectionOpen clears it before it connects.
 		/// </summary>
 		public bool isError = false;
 
@@ -70,7 +69,7 @@ namespace NS_NXDevice
         }
 		/// <summary>
 		/// Closes the socket and nulls it, so IsConnected reports false afterwards and the request
-		/// methods throw on their first Available call.
+		/// methods get no reply.
 		/// </summary>
 		public override void nxDispose()
 		{
@@ -121,7 +120,10 @@ namespace NS_NXDevice
                 // Establish the remote endpoint for the socket.    
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);
 
-                // Create a TCP/IP socket.  
+                // Create a TCP/IP socket, closing any earlier one.  
+                if (nxClientSocketStream != null)
+                    nxClientSocketStream.Close();
+                isError = false;
                 nxClientSocketStream = new Socket(AddressFamily.InterNetwork,
                     SocketType.Stream, ProtocolType.Tcp);
 
@@ -164,8 +166,6 @@ namespace NS_NXDevice
 				Console.WriteLine(errorMsg = exMsg.ToString());
 			}
 
-			// The result mirrors isError, which may have been set by an earlier call as well as by
-			// this one.
 			return !isError;
 		}
 		//--
@@ -204,7 +204,8 @@ namespace NS_NXDevice
 			}
 			catch (Exception e)
 			{
-				Console.WriteLine(e.ToString());
+				isError = true;
+				Console.WriteLine(errorMsg = e.ToString());
 			}
 		}
 
@@ -233,23 +234,15 @@ namespace NS_NXDevice
 			uint dataBlockAddress = 999;
 			nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
 			Thread.Sleep(50);
-			// Blocks until at least one byte arrives, with no timeout; a device that never replies
-			// hangs the caller. The null check below comes after this loop and so never guards it.
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxClientSocketStream != null)
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int totalBytesCount_Received = 0;
 				int bytesCount_Received = 0;
-				// 513 bytes, one more than a data block; reading stops early once Available drops
-				// to zero, so a reply split across packets leaves the tail of the buffer zero.
-				byte[] rxBuffer = new byte[513];
+				// One data block; reading goes on, segment by segment, until the whole block is in.
+				byte[] rxBuffer = new byte[512];
 				
 
-				while ((bytesCount_Received = nxClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
 				{
 					// Caps each read to the space left, so a reply longer than the buffer leaves
 					// its excess on the socket for the next request to read.
@@ -267,12 +260,7 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_GetFirmwareVersion();
 			Thread.Sleep(50);
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxClientSocketStream != null)
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -284,9 +272,7 @@ namespace NS_NXDevice
 					nRxDataBytes += nxClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
-				// Decodes the whole 1024-byte buffer, so the string carries trailing NUL
-				// characters after the reply text.
-				msg = Encoding.ASCII.GetString(rxBuffer);
+				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
 			}
 		}
 		//---
@@ -294,12 +280,7 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_Format_SdCard();
 			Thread.Sleep(50);
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxClientSocketStream != null)
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -311,19 +292,14 @@ namespace NS_NXDevice
 					nRxDataBytes += nxClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
-				msg = Encoding.ASCII.GetString(rxBuffer);
+				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
 			}
 		}
 		public void nxDevice_Set_Cmd_Mode(ref string msg)
 		{
 			nxDBase_SendCmd_SetCmdMode();
 			Thread.Sleep(50);
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxClientSocketStream != null)
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -335,7 +311,7 @@ namespace NS_NXDevice
 					nRxDataBytes += nxClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
-				msg = Encoding.ASCII.GetString(rxBuffer);
+				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
 			}
 		}
 		//---
@@ -343,12 +319,7 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_SetDataMode();
 			Thread.Sleep(50);
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxClientSocketStream != null)
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -360,7 +331,7 @@ namespace NS_NXDevice
 					nRxDataBytes += nxClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
-				msg = Encoding.ASCII.GetString(rxBuffer);
+				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
 			}
 		}
 		//---
@@ -370,10 +341,6 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_GetDataBlock(blockAddress, 1);
 			Thread.Sleep(50);
-			while (nxClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
 
 			int byteIterator = 0;
 			int byteArrayCount = 0;
@@ -381,13 +348,12 @@ namespace NS_NXDevice
 			
 			byteBlockRx = new byte[512];
 
-			while ((byteArrayCount = nxClientSocketStream.Available) > 0 && byteIterator < byteBlockRx.Length)
+			// Reads until the whole block is in, or no more arrives within 5 s.
+			while (byteIterator < byteBlockRx.Length && nxWaitForReply(nxClientSocketStream) && (byteArrayCount = nxClientSocketStream.Available) > 0)
 			{
 				byteArrayCount = Math.Min(byteArrayCount, byteBlockRx.Length - byteIterator);
-				// Counts bytes requested, not returned by Receive; a short Receive makes the
-				// return value larger than the bytes actually written.
-				totalByteCount += byteArrayCount;
 				byteIterator += nxClientSocketStream.Receive(byteBlockRx, byteIterator, byteArrayCount, SocketFlags.None);
+				totalByteCount = byteIterator;
 			}
 
 			return totalByteCount;
@@ -405,16 +371,12 @@ namespace NS_NXDevice
 					uint startBlockAddress = nxDBase_GetFile_StartBlockAddress(fileListCount);
 					nxDBase_SendCmd_GetDataBlock(startBlockAddress, 1);
 					Thread.Sleep(50);
-					while (nxClientSocketStream.Available == 0)
-					{
-						Thread.Sleep(50);
-					}
 
 					int totalBytesCount_Received = 0;
 					int bytesCount_Received = 0;
 					byte[] rxBuffer = new byte[512];
 
-					while ((bytesCount_Received = nxClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
 					{
 						bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
 						totalBytesCount_Received += nxClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
@@ -487,11 +449,9 @@ namespace NS_NXDevice
 			int blockCntProgressinc = blockCountProgressDelim;
 			int blockCntProgress = 0; 
 
-			// Loop this thread until all the data has been received....
-			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length)
+			// Loop this thread until all the data has been received, or none comes for 5 s....
+			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length && nxWaitForReply(nxClientSocketStream))
 			{
-				// Spins without sleeping while Available is zero, keeping a core busy until all
-				// data arrives; it never exits if the device stops sending.
 				byteBufferSize = Math.Min(nxClientSocketStream.Available, multiBlockParameterItem.rxBuffer.Length - nRxDataBytes);
 				if (byteBufferSize > 0)
 				{

@@ -54,7 +54,7 @@ namespace NS_NXDevice
 			asyncSocketlistener = new AsynchronousSocketListener();
 		}
 		/// <summary>
-		/// Disposes only the listener; the connected socket is left open.
+		/// Disposes the listener and closes the connected socket.
 		/// </summary>
 		public override void nxDispose()
 		{
@@ -62,6 +62,11 @@ namespace NS_NXDevice
 			{
 				asyncSocketlistener.Dispose();
 				asyncSocketlistener = null;
+			}
+			if (nxBTClientSocketStream != null)
+			{
+				nxBTClientSocketStream.Close();
+				nxBTClientSocketStream = null;
 			}
 		}
 		public void ServerStart()
@@ -79,7 +84,10 @@ namespace NS_NXDevice
                 // Establish the remote endpoint for the socket.    
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);
 
-                // Create a TCP/IP socket.  
+                // Create a TCP/IP socket, closing any earlier one.  
+                if (nxBTClientSocketStream != null)
+                    nxBTClientSocketStream.Close();
+                isError = false;
                 nxBTClientSocketStream = new Socket(AddressFamily.InterNetwork,
                     SocketType.Stream, ProtocolType.Tcp);
 
@@ -115,8 +123,6 @@ namespace NS_NXDevice
 				Console.WriteLine(errorMsg = exMsg.ToString());
 			}
 
-			// isError is never reset, so one failure makes every later ConnectionOpen return
-			// false.
 			return !isError;
 		}
 		//--
@@ -155,7 +161,8 @@ namespace NS_NXDevice
 			}
 			catch (Exception e)
 			{
-				Console.WriteLine(e.ToString());
+				isError = true;
+				Console.WriteLine(errorMsg = e.ToString());
 			}
 		}
 
@@ -181,21 +188,14 @@ namespace NS_NXDevice
 			uint dataBlockAddress = 999;
 			nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
 			Thread.Sleep(50);
-			// Polls with no timeout; the null check below cannot protect this loop, which runs
-			// first.
-			while (nxBTClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxBTClientSocketStream != null)
+			if (nxWaitForReply(nxBTClientSocketStream))
 			{
 				int totalBytesCount_Received = 0;
 				int bytesCount_Received = 0;
-				byte[] rxBuffer = new byte[513];
+				byte[] rxBuffer = new byte[512];
 				
 
-				while ((bytesCount_Received = nxBTClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
 				{
 					bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
 					totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
@@ -211,12 +211,7 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_GetFirmwareVersion();
 			Thread.Sleep(50);
-			while (nxBTClientSocketStream.Available == 0)
-			{
-				Thread.Sleep(50);
-			}
-
-			if (nxBTClientSocketStream != null)
+			if (nxWaitForReply(nxBTClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -230,7 +225,7 @@ namespace NS_NXDevice
 					nRxDataBytes += nxBTClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
-				msg = Encoding.ASCII.GetString(rxBuffer);
+				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
 			}
 		}
 		//---
@@ -245,16 +240,12 @@ namespace NS_NXDevice
 					uint startBlockAddress = nxDBase_GetFile_StartBlockAddress(fileListCount);
 					nxDBase_SendCmd_GetDataBlock(startBlockAddress, 1);
 					Thread.Sleep(50);
-					while (nxBTClientSocketStream.Available == 0)
-					{
-						Thread.Sleep(50);
-					}
 
 					int totalBytesCount_Received = 0;
 					int bytesCount_Received = 0;
 					byte[] rxBuffer = new byte[512];
 
-					while ((bytesCount_Received = nxBTClientSocketStream.Available) > 0 && totalBytesCount_Received < rxBuffer.Length)
+					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
 					{
 						bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
 						totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
@@ -317,8 +308,8 @@ namespace NS_NXDevice
 
 			int blockCntProgress = 0;
 
-			// Loop this thread until all the data has been received....
-			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length)
+			// Loop this thread until all the data has been received, or none comes for 5 s....
+			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream))
 			{
 				byteBufferSize = Math.Min(nxBTClientSocketStream.Available, multiBlockParameterItem.rxBuffer.Length - nRxDataBytes);
 				if (byteBufferSize > 0)
@@ -326,14 +317,13 @@ namespace NS_NXDevice
 					nRxDataBytes += nxBTClientSocketStream.Receive(multiBlockParameterItem.rxBuffer, nRxDataBytes,
 						byteBufferSize, SocketFlags.None);
 					blockCntProgress = nRxDataBytes / 512;
-                    // Fires only when the whole-block count is an exact multiple of the current
-                    // threshold, so thresholds are easily skipped. The event reports the
-                    // threshold, not the blocks actually received.
-                    if(blockCntProgress % blockCountProgressDelim_Threshold == 0)
+                    // Fires once the whole-block count reaches the current threshold, with the
+                    // blocks received so far.
+                    if(blockCntProgress >= blockCountProgressDelim_Threshold)
                     {
 						if (OnMultiBlocksAsync_ProgressEvent_Handler != null)
 							OnMultiBlocksAsync_ProgressEvent_Handler(this,
-								new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = blockCountProgressDelim_Threshold });
+								new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = blockCntProgress });
 
 						blockCountProgressDelim_Threshold += blockCnt_ProgressDelim_Inc;
                     }

@@ -78,12 +78,14 @@ namespace NS_NXDevice
                // Read data from the remote device.
                 bytesToRead = workSocket.EndReceive(ar);
                 sb.Clear();
-                sb.Append(Encoding.ASCII.GetString(buffer, 0, bytesToRead));
+                sb.Append(Encoding.ASCII.GetString(buffer, byteCount, bytesToRead));
                 content = sb.ToString();
+                byteCount += bytesToRead;
 
-                    workSocket.BeginReceive(buffer, byteCount, bytesToRead, 0,
+                // Nothing read means the device closed the connection.
+                if (bytesToRead > 0)
+                    workSocket.BeginReceive(buffer, byteCount, buffer.Length - byteCount, 0,
                      new AsyncCallback(RemoteClientReadCallback), this);
-                    byteCount += bytesToRead;
             }
             catch (Exception) { }
         }
@@ -105,18 +107,17 @@ namespace NS_NXDevice
         {
             Send(byteData);
             System.Threading.Thread.Sleep(50); //give it time to transmit and collect the RX
-            while (workSocket.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50); //give it time to transmit and collect the RX
-            }
-            if (workSocket != null)
+            if (NXDevice_OTA_Base.nxWaitForReply(workSocket))
             {
                 int bytesRx = 0;
                 int received = 0;
                 byte[] recvBytes = new byte[64];
+                msg = "";
                 while ((received = workSocket.Available) > 0)
-                    bytesRx += workSocket.Receive(recvBytes);
-                msg = Encoding.ASCII.GetString(recvBytes);
+                {
+                    bytesRx = workSocket.Receive(recvBytes);
+                    msg += Encoding.ASCII.GetString(recvBytes, 0, bytesRx);
+                }
             }
             
         }

@@ -64,6 +64,7 @@ namespace NS_NXDevice
             try
             {
                 isShuttingDown = true;
+                if (producerListener == null) return;
                 if (producerListener.Connected)
                 {
                     producerListener.Shutdown(SocketShutdown.Both);
@@ -107,7 +108,7 @@ namespace NS_NXDevice
                 IPEndPoint localEndPoint = new IPEndPoint(myIPAddress, thePortNo);
             DispatchServerMsg(string.Format("Local Host ipAddress:{0}", myIPAddress));
             DispatchServerMsg(string.Format("Local Host PortNo:{0}", thePortNo));
-            producerListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            producerListener = new Socket(myIPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
             try
             {
@@ -134,6 +135,10 @@ namespace NS_NXDevice
             try
             {
                 Socket listener = (Socket)ar.AsyncState;
+                // Accept the next device first, so nothing that goes wrong with this one stops the server.
+                listener.BeginAccept(
+                    new AsyncCallback(NewConnectionAcceptCallback), listener);
+                DispatchServerMsg("Accepting next Client connection ...");
                 NXDevice_StateObject deviceState = new NXDevice_StateObject();
                 //Completes a pending asynchronous connection attempt
                 // Under Mono, BeginAccept with a receive size accepts only once per listener, so the first
@@ -142,10 +147,6 @@ namespace NS_NXDevice
                 deviceState.bytesToRead = remoteClientSocket.Receive(deviceState.buffer);
                 deviceState.workSocket = remoteClientSocket;
                 RaiseNewConnectionEvent(deviceState);
-                // Signal the main thread to continue.  
-                listener.BeginAccept(
-                    new AsyncCallback(NewConnectionAcceptCallback), listener);
-                DispatchServerMsg("Accepting next Client connection ...");
 
             }
             catch (ArgumentNullException argu)

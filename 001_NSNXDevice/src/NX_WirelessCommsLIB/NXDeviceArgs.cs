@@ -16,7 +16,8 @@ namespace NX_WirelessCommsLIB
     public class OnMultiBlocksAsync_CompletedEventArgs : EventArgs
     {
         /// <summary>
-        /// True when 5 seconds passed with no data; the buffer then holds only what arrived before.
+        /// True when 5 seconds passed with no data, or the link failed; the buffer then holds only
+        /// what arrived before.
         /// </summary>
         public bool TimeoutError;
         public NXMultiBlockParameterItem multiBlockParameterItem;

@@ -55,7 +55,8 @@ namespace NX_WirelessCommsLIB
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.ToString());
+                isError = true;
+                Console.WriteLine(errorMsg = e.ToString());
             }
         }
         public virtual void nxDispose() { }

@@ -13,8 +13,8 @@ namespace NX_WirelessCommsLIB
     public delegate void OnMultiBlocksAsync_ProgressEvent(object sender, OnMultiBlocksAsync_ProgressEventArgs e);
 
     /// <summary>
-    /// Every device call on this class blocks the caller until the socket has bytes, except the
-    /// block download, which runs on its own thread fed from a queue.
+    /// Every device call on this class blocks the caller until the socket has bytes, or for 5 s
+    /// at most, except the block download, which runs on its own thread fed from a queue.
     /// </summary>
     public class NXDevice_NxNet_WiFi_Client : NXDevice_OTA_Base
     {
@@ -106,6 +106,7 @@ namespace NX_WirelessCommsLIB
                 }
 
                 // IPv4 only; an IPv6 address parses above but Connect then fails and sets isError.
+                isError = false;
                 nxClientSocketStream = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 nxClientSocketStream.ReceiveBufferSize = 8192;
                 nxClientSocketStream.SendBufferSize = 8192;
@@ -143,8 +144,6 @@ namespace NX_WirelessCommsLIB
                 Console.WriteLine(errorMsg = ex2.ToString());
             }
 
-            // isError is never reset on success, so after one failure every later open also
-            // reports false.
             return (!isError);
         }
 
@@ -152,8 +151,8 @@ namespace NX_WirelessCommsLIB
         {
             try
             {
-                // Send is asynchronous and errors inside the send surface only in SendCallback,
-                // where they are logged, not flagged in isError.
+                // Send is asynchronous and errors inside the send surface in SendCallback, which
+                // flags them in isError.
                 nxClientSocketStream.BeginSend(byteData, 0, byteData.Length, SocketFlags.None, new AsyncCallback(SendCallback), nxClientSocketStream);
             }
             catch (SocketException se)
@@ -177,7 +176,8 @@ namespace NX_WirelessCommsLIB
             }
             catch (Exception e)
             {
-                Console.WriteLine(e.ToString());
+                isError = true;
+                Console.WriteLine(errorMsg = e.ToString());
             }
         }
 
@@ -201,27 +201,18 @@ namespace NX_WirelessCommsLIB
             // system summary.
             uint BlockAddress = 999;
             int byteCount = 0;
-            // One byte more than a 512-byte block, so a full block still leaves the buffer one
-            // byte short of full.
-            byte[] rxData = new byte[513];
+            // One 512-byte block.
+            byte[] rxData = new byte[512];
             int available = 0;
 
             nxDBase_SendCmd_GetDataBlock(BlockAddress, 1);
 
             System.Threading.Thread.Sleep(50);
 
-            // Waits with no timeout; if the device never answers this loops forever on a live
-            // socket.
-            while (nxClientSocketStream != null && nxClientSocketStream.Available == 0)
+            if (nxWaitForReply(nxClientSocketStream))
             {
-                System.Threading.Thread.Sleep(50);
-            }
-
-            if (nxClientSocketStream != null)
-            {
-                // Reads only what has already arrived; a reply split across packets can be cut
-                // short, leaving the rest for the next command.
-                while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
+                // Reads on, packet by packet, until the whole block is in.
+                while (byteCount < rxData.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
                 {
                     byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                 }
@@ -243,21 +234,14 @@ namespace NX_WirelessCommsLIB
 
             System.Threading.Thread.Sleep(50);
 
-            while (nxClientSocketStream != null && nxClientSocketStream.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50);
-            }
-
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
                 {
                     byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                 }
 
-                // The whole 1024-byte buffer is decoded, so unused tail bytes become NUL
-                // characters in msg.
-                msg = Encoding.ASCII.GetString(rxData);
+                msg = Encoding.ASCII.GetString(rxData, 0, byteCount);
             }
 
         }
@@ -273,19 +257,14 @@ namespace NX_WirelessCommsLIB
 
             System.Threading.Thread.Sleep(50);
 
-            while (nxClientSocketStream != null && nxClientSocketStream.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50);
-            }
-
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
                 {
                     byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                 }
 
-                msg = Encoding.ASCII.GetString(rxData);
+                msg = Encoding.ASCII.GetString(rxData, 0, byteCount);
             }
         }
 
@@ -300,19 +279,14 @@ namespace NX_WirelessCommsLIB
 
             System.Threading.Thread.Sleep(50);
 
-            while (nxClientSocketStream != null && nxClientSocketStream.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50);
-            }
-
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
                 {
                     byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                 }
 
-                msg = Encoding.ASCII.GetString(rxData);
+                msg = Encoding.ASCII.GetString(rxData, 0, byteCount);
             }
         }
 
@@ -327,36 +301,22 @@ namespace NX_WirelessCommsLIB
 
             System.Threading.Thread.Sleep(50);
 
-            while (nxClientSocketStream != null && nxClientSocketStream.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50);
-            }
-
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
                 {
                     byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                 }
 
-                msg = Encoding.ASCII.GetString(rxData);
+                msg = Encoding.ASCII.GetString(rxData, 0, byteCount);
             }
         }
 
-        /// <summary>
-        /// Unlike the other readers this does not check for a null socket and throws if not
-        /// connected.
-        /// </summary>
         public override int nxGet_SingleBlock(uint blockAddress, ref byte[] byteBlockRx)
         {
             nxDBase_SendCmd_GetDataBlock(blockAddress, 1);
 
             System.Threading.Thread.Sleep(50);
-
-            while (nxClientSocketStream.Available == 0)
-            {
-                System.Threading.Thread.Sleep(50);
-            }
 
             int byteCount = 0;
             int available = 0;
@@ -364,9 +324,8 @@ namespace NX_WirelessCommsLIB
 
             byteBlockRx = new byte[512];
 
-            // Returns how many bytes actually arrived, which can be less than 512 if the reply was
-            // still in transit.
-            while (byteCount < byteBlockRx.Length && (available = nxClientSocketStream.Available) > 0)
+            // Returns how many bytes actually arrived, less than 512 only if the reply stopped short.
+            while (byteCount < byteBlockRx.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
             {
                 int received = nxClientSocketStream.Receive(byteBlockRx, byteCount, Math.Min(available, byteBlockRx.Length - byteCount), SocketFlags.None);
                 totalBytesReceived += received;
@@ -395,16 +354,11 @@ namespace NX_WirelessCommsLIB
 
                     System.Threading.Thread.Sleep(50);
 
-                    while (nxClientSocketStream.Available == 0)
-                    {
-                        System.Threading.Thread.Sleep(50);
-                    }
-
                     int byteCount = 0;
                     int available = 0;
                     byte[] rxData = new byte[512];
 
-                    while (byteCount < rxData.Length && (available = nxClientSocketStream.Available) > 0)
+                    while (byteCount < rxData.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
                     {
                         byteCount += nxClientSocketStream.Receive(rxData, byteCount, Math.Min(available, rxData.Length - byteCount), SocketFlags.None);
                     }
@@ -490,45 +444,54 @@ namespace NX_WirelessCommsLIB
 
                 int progressBlock = 0;
 
-                // Stops at whichever is smaller, the expected byte count or the caller's buffer,
-                // so a short buffer truncates silently.
-                while (byteCount < expectedNumberOfBytes && byteCount < mbItem.rxBuffer.Length)
+                try
                 {
-                    // Busy-polls without sleeping while no data is waiting, keeping one core busy.
-                    nxAvailable = nxClientSocketStream.Available;
-
-                    if (nxAvailable > 0)
+                    // Stops at whichever is smaller, the expected byte count or the caller's buffer,
+                    // so a short buffer truncates silently.
+                    while (byteCount < expectedNumberOfBytes && byteCount < mbItem.rxBuffer.Length)
                     {
-                        byteCount += nxClientSocketStream.Receive(mbItem.rxBuffer, byteCount, Math.Min(nxAvailable, mbItem.rxBuffer.Length - byteCount), SocketFlags.None);
+                        // Busy-polls without sleeping while no data is waiting, keeping one core busy.
+                        nxAvailable = nxClientSocketStream.Available;
+
+                        if (nxAvailable > 0)
+                        {
+                            byteCount += nxClientSocketStream.Receive(mbItem.rxBuffer, byteCount, Math.Min(nxAvailable, mbItem.rxBuffer.Length - byteCount), SocketFlags.None);
                         
-                        // Example: 2048 bytes received gives progress block 4, counting 512-byte
-                        // payload blocks.
-                        progressBlock = (int)(byteCount / 512);
-                        if ( progressBlock >= progressMarkBlock)
-                        {
-                            if (OnMultiBlocksAsync_ProgressEvent_Handler != null)
-                                OnMultiBlocksAsync_ProgressEvent_Handler(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = progressBlock });
-                            progressMarkBlock += progressStepBlock;    
+                            // Example: 2048 bytes received gives progress block 4, counting 512-byte
+                            // payload blocks.
+                            progressBlock = (int)(byteCount / 512);
+                            if ( progressBlock >= progressMarkBlock)
+                            {
+                                if (OnMultiBlocksAsync_ProgressEvent_Handler != null)
+                                    OnMultiBlocksAsync_ProgressEvent_Handler(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = progressBlock });
+                                progressMarkBlock += progressStepBlock;    
+                            }
+
+                            // The timeout restarts on every receive, so it measures silence, not total
+                            // download time.
+                            DateTimeStart = DateTime.Now;
                         }
 
-                        // The timeout restarts on every receive, so it measures silence, not total
-                        // download time.
-                        DateTimeStart = DateTime.Now;
+                        else
+    	                {
+                            TicksElapsed = DateTime.Now.Ticks - DateTimeStart.Ticks;
+
+                            if (TicksElapsed > TicksMaximumTimeout)
+                            {
+                                isTimeoutError = true;
+                                break;
+                            }
+                       }
+
                     }
-
-                    else
-	                {
-                        TicksElapsed = DateTime.Now.Ticks - DateTimeStart.Ticks;
-
-                        if (TicksElapsed > TicksMaximumTimeout)
-                        {
-                            isTimeoutError = true;
-                            break;
-                        }
-                   }
-
                 }
-
+                catch (Exception ex)
+                {
+                    // The link closed or failed under the download; it ends as a timeout does.
+                    isTimeoutError = true;
+                    isError = true;
+                    Console.WriteLine(errorMsg = ex.ToString());
+                }
                 // Raised on the reader thread; Windows Forms handlers must marshal to the UI
                 // thread themselves.
                 if (OnMultiBlocksAsync_CompletedEvent_Handler != null)

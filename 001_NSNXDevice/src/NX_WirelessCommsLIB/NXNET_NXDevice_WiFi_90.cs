@@ -97,8 +97,7 @@ namespace NX_WirelessCommsLIB
         }
 
         /// <summary>
-        /// isError is never reset here, so once any earlier call has failed this returns false even
-        /// after a successful connect.
+        /// isError is cleared once any earlier socket is closed, so the result is this connect's own.
         /// </summary>
         public bool ConnectionOpen(string nxIPAddress, int portNumber)
         {
@@ -117,6 +116,7 @@ namespace NX_WirelessCommsLIB
 
                 // IPv4 only; an IPv6 address parses but the endpoint will not match this address
                 // family.
+                isError = false;
                 nxClientSocketStream = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 nxClientSocketStream.ReceiveBufferSize = 8192;
                 nxClientSocketStream.SendBufferSize = 8192;
@@ -155,8 +155,8 @@ namespace NX_WirelessCommsLIB
         }
 
         /// <summary>
-        /// Asynchronous send; this returns before the bytes leave, and a send failure shows up only
-        /// in SendCallback's console output.
+        /// Asynchronous send; this returns before the bytes leave, and SendCallback records a send
+        /// failure in isError.
         /// </summary>
         public override void nxSendBytes(byte[] byteData)
         {
@@ -191,7 +191,8 @@ namespace NX_WirelessCommsLIB
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.ToString());
+                isError = true;
+                Console.WriteLine(errorMsg = ex.ToString());
             }
         }
 
@@ -220,20 +221,13 @@ namespace NX_WirelessCommsLIB
             UInt32 metadataBlockAddress = 999;
             nxDBase_SendCmd_GetDataBlock(metadataBlockAddress, 1);
             Thread.Sleep(50);
-            // Blocks until the first reply byte arrives, with no timeout; a device that never
-            // answers hangs the caller.
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
                 byte[] byteBlock = new byte[522];
-                // Stops as soon as nothing is buffered, so a reply split across TCP segments can
-                // leave part of the 522 bytes as zero.
-                while (byteBlockCounter < byteBlock.Length && (dataReceived = nxClientSocketStream.Available) > 0)
+                // Reads on, segment by segment, until the whole 522-byte frame is in.
+                while (byteBlockCounter < byteBlock.Length && nxWaitForReply(nxClientSocketStream) && (dataReceived = nxClientSocketStream.Available) > 0)
                 {
                     byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
                 }
@@ -282,11 +276,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_GetBatteryChargingState();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -306,11 +296,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_GetBatteryVolts();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -328,11 +314,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_GetTemperature();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -350,11 +332,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_GetFirmwareVersion();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -368,19 +346,11 @@ namespace NX_WirelessCommsLIB
             }
         }
 
-        /// <summary>
-        /// The whole 1024-byte buffer is decoded, so the string carries trailing NUL characters
-        /// after the reply text.
-        /// </summary>
         public void nxFormat_SdCard(ref string msg)
         {
             nxDBase_SendCmd_Format_SdCard();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -389,7 +359,7 @@ namespace NX_WirelessCommsLIB
                 {
                     byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
                 }
-                msg = Encoding.ASCII.GetString(byteBlock);
+                msg = Encoding.ASCII.GetString(byteBlock, 0, byteBlockCounter);
             }
         }
 
@@ -397,11 +367,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_SetCmdMode();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -410,7 +376,7 @@ namespace NX_WirelessCommsLIB
                 {
                     byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
                 }
-                msg = Encoding.ASCII.GetString(byteBlock);
+                msg = Encoding.ASCII.GetString(byteBlock, 0, byteBlockCounter);
             }
         }
 
@@ -418,11 +384,7 @@ namespace NX_WirelessCommsLIB
         {
             nxDBase_SendCmd_SetDataMode();
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
-            if (nxClientSocketStream != null)
+            if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
@@ -431,13 +393,13 @@ namespace NX_WirelessCommsLIB
                 {
                     byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
                 }
-                msg = Encoding.ASCII.GetString(byteBlock);
+                msg = Encoding.ASCII.GetString(byteBlock, 0, byteBlockCounter);
             }
         }
 
         /// <summary>
-        /// Unlike the other readers, this keeps looping until exactly 522 bytes arrive,
-        /// busy-spinning between segments, with no timeout.
+        /// Unlike the other readers, this keeps reading until exactly 522 bytes arrive, or nothing
+        /// more comes for 5 s.
         /// </summary>
         public override Int32 nxGet_SingleBlock(UInt32 blockAddress, ref byte[] byteBlockRx)
         {
@@ -445,17 +407,13 @@ namespace NX_WirelessCommsLIB
 
             nxDBase_SendCmd_GetDataBlock(blockAddress, 1);
             Thread.Sleep(50);
-            while (nxClientSocketStream.Available == 0)
-            {
-                Thread.Sleep(50);
-            }
 
             totalRxByteCount = 0;
             int dataReceived = 0;
             // A fresh buffer always replaces the caller's array, so ref receives a new 522-byte
             // block each call.
             byteBlockRx = new byte[522];
-            while (totalRxByteCount < 522)
+            while (totalRxByteCount < 522 && nxWaitForReply(nxClientSocketStream))
             {
                 if ((dataReceived = nxClientSocketStream.Available) > 0)
                 {
@@ -463,7 +421,7 @@ namespace NX_WirelessCommsLIB
                 }
             }
             
-            // Always 522 on return, since the loop exits only then.
+            // 522 on return unless the reply stopped short.
             return totalRxByteCount;
         }
 
@@ -481,8 +439,7 @@ namespace NX_WirelessCommsLIB
                     UInt32 fileBlockStartAddress = nxDBase_GetFile_StartBlockAddress(i);
                     byte[] byteBlock = null;
                     Int32 numBytes = nxGet_SingleBlock(fileBlockStartAddress, ref byteBlock);
-                    // Always true here because nxGet_SingleBlock returns only after 522 bytes, so
-                    // every slot adds an entry.
+                    // True once any of the slot's frame arrived.
                     if (numBytes > 0)
                     {
                         NXNET_FILE_METADATA_STRUCT_ITEM item = NXBufferOverlayHelper<NXNET_FILE_METADATA_STRUCT_ITEM>.ByteArrayToObject(byteBlock);
@@ -505,8 +462,7 @@ namespace NX_WirelessCommsLIB
             }
         }
         /// <summary>
-        /// Older variant that sizes its buffer to whatever is buffered at first arrival, so a short
-        /// first segment gives a short buffer.
+        /// Older variant that reads each slot's 522-byte frame after a half-second pause.
         /// </summary>
         public void DEP_nxGet_FileList_MetaData(ref List<NX_File_MetaData_Item> fmiList)
         {
@@ -519,18 +475,13 @@ namespace NX_WirelessCommsLIB
                     UInt32 fileBlockStartAddress = nxDBase_GetFile_StartBlockAddress(i);
                     nxDBase_SendCmd_GetDataBlock(fileBlockStartAddress, 1);
 
-                    // Half-second pauses between polls make this take at least 0.5 s per slot, 10
-                    // s for all 20.
+                    // The half-second pause makes this take at least 0.5 s per slot, 10 s for all 20.
                     Thread.Sleep(500);
-                    while (nxClientSocketStream.Available == 0)
-                    {
-                        Thread.Sleep(500);
-                    }
 
                     int byteBlockCounter = 0;
                     int dataReceived = 0;
-                    byte[] byteBlock = new byte[nxClientSocketStream.Available];
-                    while (byteBlockCounter < byteBlock.Length && (dataReceived = nxClientSocketStream.Available) > 0)
+                    byte[] byteBlock = new byte[522];
+                    while (byteBlockCounter < byteBlock.Length && nxWaitForReply(nxClientSocketStream) && (dataReceived = nxClientSocketStream.Available) > 0)
                     {
                         rxList.Add(dataReceived);
                         byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
@@ -620,36 +571,46 @@ namespace NX_WirelessCommsLIB
                 // it measures silence, not total duration.
                 ndTimeLastRx = DateTime.Now;
                 int iCount = 0;
-                // Busy-polls Available without sleeping, keeping one core busy for the whole
-                // download.
-                while (byteBlockCounter < byteBlock_ExpectedNumberOfBytes)
+                try
                 {
-                    dataReceived = nxClientSocketStream.Available;
-                    if (dataReceived > 0)
+                    // Busy-polls Available without sleeping, keeping one core busy for the whole
+                    // download.
+                    while (byteBlockCounter < byteBlock_ExpectedNumberOfBytes)
                     {
-                        byteBlockCounter += nxClientSocketStream.Receive(p.rxBuffer, byteBlockCounter, Math.Min(dataReceived, byteBlock_ExpectedNumberOfBytes - byteBlockCounter), SocketFlags.None);
-                        // Converts bytes to whole 512-byte blocks, e.g. 1536 bytes gives 3;
-                        // progress counts data bytes only, not any framing.
-                        iCount = byteBlockCounter / 512;
-                        if (iCount >= tmpPrgs_Interrupt)
+                        dataReceived = nxClientSocketStream.Available;
+                        if (dataReceived > 0)
                         {
+                            byteBlockCounter += nxClientSocketStream.Receive(p.rxBuffer, byteBlockCounter, Math.Min(dataReceived, byteBlock_ExpectedNumberOfBytes - byteBlockCounter), SocketFlags.None);
+                            // Converts bytes to whole 512-byte blocks, e.g. 1536 bytes gives 3;
+                            // progress counts data bytes only, not any framing.
+                            iCount = byteBlockCounter / 512;
+                            if (iCount >= tmpPrgs_Interrupt)
+                            {
 
-                            OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = iCount });
-                            // Advancing by a fixed step means one large chunk that crosses several
-                            // steps still raises only one event.
-                            tmpPrgs_Interrupt += tmp_Receive_Increment;
+                                OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = iCount });
+                                // Advancing by a fixed step means one large chunk that crosses several
+                                // steps still raises only one event.
+                                tmpPrgs_Interrupt += tmp_Receive_Increment;
+                            }
+                            ndTimeLastRx = DateTime.Now;
                         }
-                        ndTimeLastRx = DateTime.Now;
-                    }
-                    else
-                    {
-                        nsTimeDelta = DateTime.Now.Ticks - ndTimeLastRx.Ticks;
-                        if (nsTimeDelta > iTime_Out)
+                        else
                         {
-                            timeout = true;
-                            break;
+                            nsTimeDelta = DateTime.Now.Ticks - ndTimeLastRx.Ticks;
+                            if (nsTimeDelta > iTime_Out)
+                            {
+                                timeout = true;
+                                break;
+                            }
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    // The link closed or failed under the download; it ends as a timeout does.
+                    timeout = true;
+                    isError = true;
+                    Console.WriteLine(errorMsg = ex.ToString());
                 }
                 // Raised on this background thread, so Windows Forms handlers must marshal to the
                 // UI thread before touching controls.

@@ -181,7 +181,8 @@ namespace WindowsFormsApp1
 
             NX_FILE_SYSTEM_METADATA_STRUCT_ITEM nx_FileSystemMetaDataItem = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
 
-            nxDeviceWiFi.nxGet_FileSystemMetaData(ref nx_FileSystemMetaDataItem);
+            if (nxDeviceWiFi != null)
+                nxDeviceWiFi.nxGet_FileSystemMetaData(ref nx_FileSystemMetaDataItem);
 
             DisplayMessage("File:" + nx_FileSystemMetaDataItem.BlockLabel);
             DisplayMessage(string.Format("Index of Next FileItem:{0}", nx_FileSystemMetaDataItem.idxNextFileItem));
@@ -202,9 +203,10 @@ namespace WindowsFormsApp1
             DisplayMessage("Getting File List:");
             DisplayMessage("*******************************");
 
-            List<NX_File_MetaData_Item> nxFileMetaDataList = null;
+            List<NX_File_MetaData_Item> nxFileMetaDataList = new List<NX_File_MetaData_Item>();
 
-            nxDeviceWiFi.nxGet_FileList_MetaData(ref nxFileMetaDataList);
+            if (nxDeviceWiFi != null)
+                nxDeviceWiFi.nxGet_FileList_MetaData(ref nxFileMetaDataList);
 
             foreach (NX_File_MetaData_Item nx_File_MetaData_Item in nxFileMetaDataList)
             {
@@ -406,7 +408,7 @@ namespace WindowsFormsApp1
             DisplayMessage("Getting File List:");
             DisplayMessage("*******************************");
 
-            List<NX_File_MetaData_Item> nxFileMetaDataList = null;
+            List<NX_File_MetaData_Item> nxFileMetaDataList = new List<NX_File_MetaData_Item>();
 
             client.nxGet_FileList_MetaData(ref nxFileMetaDataList);
 
