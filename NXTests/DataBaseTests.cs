@@ -23,7 +23,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void D1_Settings_InsertFindUpdateListAndCount()
+        public void Settings_InsertFindUpdateListAndCount()
         {
             var table = new NameValueTable(NewDbFile());
             NameValueItem lap9 = Stored(table, "lap", "9");
@@ -61,7 +61,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void D2_SessionBlob_ComesBackWhole_WithItsSizeInMiB()
+        public void SessionBlob_ComesBackWhole_WithItsSizeInMiB()
         {
             var table = new SOLVITRASessionByteStream_Table(NewDbFile());
             Assert.Null(table.GetByteStreamItem());
@@ -82,7 +82,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void D3_FolderLayout_ExtensionsAppDbNameAndEntryAssembly()
+        public void FolderLayout_ExtensionsAppDbNameAndEntryAssembly()
         {
             Assert.Equal("mtxdb", SOLVITRAStaticParameters.NX_Get_DBExtension(SOLVITRAStaticParameters.NX_DMS_TYPE.SOLVITRA));
             Assert.Equal("nxdb", SOLVITRAStaticParameters.NX_Get_DBExtension(SOLVITRAStaticParameters.NX_DMS_TYPE.NX));

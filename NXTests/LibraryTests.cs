@@ -63,7 +63,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L1_ConfigWrite_PutsTheBlock989FrameOnTheWire()
+        public void ConfigWrite_PutsTheBlock989FrameOnTheWire()
         {
             var peer = new TcpListener(IPAddress.Loopback, 0);
             peer.Start();
@@ -85,7 +85,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L1_ConfigBlock_ReadsBackWhatWasWritten_InBothLayouts()
+        public void ConfigBlock_ReadsBackWhatWasWritten_InBothLayouts()
         {
             var ota = new NXDevice_OTA_WiFi_Client();
             Assert.True(ota.ConnectionOpen("127.0.0.1", Device.Listen()));
@@ -103,7 +103,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L2_NxNetClient_AnswersEveryQuery()
+        public void NxNetClient_AnswersEveryQuery()
         {
             var dev = new NXNET_NXDevice_WiFi_90();
             Assert.True(dev.ConnectionOpen("127.0.0.1", Device.Listen("--nxnet", "--firmware", "NX-9.8.7", "--battery-state", "Full", "--battery-volts", "4.11", "--temperature", "31.5")));
@@ -141,7 +141,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L3_QueuedSessionDownloads_ArriveWhole_OnBothClients()
+        public void QueuedSessionDownloads_ArriveWhole_OnBothClients()
         {
             var nxnet = new NXNET_NXDevice_WiFi_90();
             Assert.True(nxnet.ConnectionOpen("127.0.0.1", Device.Listen("--nxnet")));
@@ -180,7 +180,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L3_ADeviceThatStopsSending_EndsInTimeoutAfterFiveSeconds()
+        public void ADeviceThatStopsSending_EndsInTimeoutAfterFiveSeconds()
         {
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
@@ -218,12 +218,12 @@ namespace NXTests
         }
 
         [Fact]
-        public void L4_OtaWiFiClient_ReadsTheCardAndDownloadsAFile()
+        public void OtaWiFiClient_ReadsTheCardAndDownloadsAFile()
         {
             var client = new NXDevice_OTA_WiFi_Client();
-            Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-OTA-4")));
+            Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-OTA")));
             Assert.True(client.IsConnected());
-            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-OTA-4");
+            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-OTA");
 
             var done = new BlockingCollection<NXMultiBlockParameterItem>();
             int progress = 0;
@@ -239,22 +239,22 @@ namespace NXTests
         }
 
         [Fact]
-        public void L4_NxNetWiFiClient_ReadsTheCard()
+        public void NxNetWiFiClient_ReadsTheCard()
         {
             var client = new NXDevice_NxNet_WiFi_Client();
-            Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-NN-4")));
-            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-NN-4");
+            Assert.True(client.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-NXNET")));
+            List<NX_File_MetaData_Item> list = ReadsTheCard(client, "NX-NXNET");
             byte[] block = null;
             Assert.Equal(512, client.nxGet_SingleBlock(list[0].BlockAddressOf_FileData, ref block));
             Assert.Equal(Device.FileA.Substring(0, 512), Encoding.ASCII.GetString(block));
         }
 
         [Fact]
-        public void L4_OtaWiFiServer_ReadsTheCardAndDownloadsAFile()
+        public void OtaWiFiServer_ReadsTheCardAndDownloadsAFile()
         {
             var server = new NXDevice_OTA_WiFi_Server();
-            Assert.True(server.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-SRV-4")));
-            List<NX_File_MetaData_Item> list = ReadsTheCard(server, "NX-SRV-4");
+            Assert.True(server.ConnectionOpen("127.0.0.1", Device.Listen("--firmware", "NX-SERVER")));
+            List<NX_File_MetaData_Item> list = ReadsTheCard(server, "NX-SERVER");
 
             var done = new BlockingCollection<NXMultiBlockParameterItem>();
             server.OnMultiBlocksAsync_CompletedEvent_Handler += (s, e) => done.Add(e.multiBlockParameterItem);
@@ -264,7 +264,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L5_LoginServer_AnswersKnownDevices_AndClosesOthers()
+        public void LoginServer_AnswersKnownDevices_AndClosesOthers()
         {
             var server = new NXDevice_OTA_WiFi_Server();
             server.ServerStart();
@@ -294,7 +294,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void L6_Bluetooth_DiscoversConnectsReadsDownloadsAndUnpairs()
+        public void Bluetooth_DiscoversConnectsReadsDownloadsAndUnpairs()
         {
             Device.Start("--listen", "127.0.0.1:47101", "--firmware", "NX-BT-1.0");
             Device.Start("--listen", "127.0.0.1:47102");

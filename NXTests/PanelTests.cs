@@ -105,7 +105,7 @@ namespace NXTests
         static System.Net.Sockets.TcpClient silent;
 
         [Fact]
-        public void P1_Start_OpensThePanelWithThreeTabs_AndTheListenerWaits()
+        public void Start_OpensThePanelWithThreeTabs_AndTheListenerWaits()
         {
             var panel = w.Find<ucNXDevicePanel>("ucNXDevicePanel1");
             Assert.Equal(DockStyle.Fill, w.On(() => panel.Dock));
@@ -115,7 +115,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void P2_AConnectingDevice_ShowsItsFirstMessage()
+        public void AConnectingDevice_ShowsItsFirstMessage()
         {
             // A connection still silent about its first message does not hold up the next device.
             silent = new System.Net.Sockets.TcpClient("127.0.0.1", 80);
@@ -124,15 +124,15 @@ namespace NXTests
         }
 
         [Fact]
-        public void P3_GetFirmwareVersion_ShowsTheDevicesVersion()
+        public void GetFirmwareVersion_ShowsTheDevicesVersion()
         {
-            w.ConnectDevice("70:B3:D5:4E:58:03", "--firmware", "NX-P3");
+            w.ConnectDevice("70:B3:D5:4E:58:03", "--firmware", "NX-2.3.1");
             w.Click("buttonGetFirmwareVersion");
-            Assert.Equal("NX-P3", w.Last("listBoxFileSystemMetaData"));
+            Assert.Equal("NX-2.3.1", w.Last("listBoxFileSystemMetaData"));
         }
 
         [Fact]
-        public void P4_Format_AfterYesEmptiesTheCard_AfterNoLeavesIt()
+        public void Format_AfterYesEmptiesTheCard_AfterNoLeavesIt()
         {
             w.ConnectDevice("70:B3:D5:4E:58:14");
             w.ClickAndAnswer("NXDevice_Format_Sd_Card", "No");
@@ -147,7 +147,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void P5_CmdAndDataMode_ShowTheDevicesReplies()
+        public void CmdAndDataMode_ShowTheDevicesReplies()
         {
             w.ConnectDevice("70:B3:D5:4E:58:05");
             w.Click("buttonSetCmdMode");
@@ -157,7 +157,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void P6_FileSystemMetaData_ShowsLabelNextIndexAndCount_ThenClears()
+        public void FileSystemMetaData_ShowsLabelNextIndexAndCount_ThenClears()
         {
             w.ConnectDevice("70:B3:D5:4E:58:06");
             w.Click("buttonGetFileSystemMetaData");
@@ -174,7 +174,7 @@ namespace NXTests
         }
 
         [Fact]
-        public void P7_P8_FileList_ThenDoubleClickDownloadsTheChosenFile()
+        public void FileList_ThenDoubleClickDownloadsTheChosenFile()
         {
             w.ConnectDevice("70:B3:D5:4E:58:07");
             w.Click("buttonGetFileMetaDataList_WiFi");
@@ -202,17 +202,17 @@ namespace NXTests
         }
 
         [Fact]
-        public void P9_HotSpot_ConnectVersionFileListDisconnect_AndNoDeviceFails()
+        public void HotSpot_ConnectVersionFileListDisconnect_AndNoDeviceFails()
         {
             var lonePanel = w.LonePanel();
             w.Click("buttonHotSpotConnect", lonePanel);
             Assert.Equal("Connection to 127.0.0.2: Failed", w.Items("listBoxHotSpot", lonePanel).Last());
 
-            Device.Start("--listen", "127.0.0.2:80", "--firmware", "NX-HS-9");
+            Device.Start("--listen", "127.0.0.2:80", "--firmware", "NX-HOTSPOT");
             w.Click("buttonHotSpotConnect");
             Assert.Equal("Connection to 127.0.0.2: Succeded", w.Last("listBoxHotSpot"));
             w.Click("buttonGetVersion");
-            Assert.Equal("NX-HS-9", w.Last("listBoxHotSpot"));
+            Assert.Equal("NX-HOTSPOT", w.Last("listBoxHotSpot"));
             w.Click("buttonHotSpotGetFileList");
             string[] items = w.Items("listBoxHotSpot");
             Assert.StartsWith("lap_a.csv", items[items.Length - 20]);
@@ -223,15 +223,15 @@ namespace NXTests
         }
 
         [Fact]
-        public void P10_AHandedOverHotSpotClient_ServesTheDeviceTab()
+        public void AHandedOverHotSpotClient_ServesTheDeviceTab()
         {
-            int port = Device.Listen("--firmware", "NX-P10");
+            int port = Device.Listen("--firmware", "NX-HANDED");
             var client = new NXDevice_OTA_WiFi_Client();
             Assert.True(client.ConnectionOpen("127.0.0.1", port));
             w.Find<ucNXDevicePanel>("ucNXDevicePanel1").SetDevice_HotSpot_Socket(client);
             Assert.Equal("127.0.0.1:" + port, w.Last("listBoxFileSystemMetaData"));
             w.Click("buttonGetFirmwareVersion");
-            Assert.Equal("NX-P10", w.Last("listBoxFileSystemMetaData"));
+            Assert.Equal("NX-HANDED", w.Last("listBoxFileSystemMetaData"));
         }
     }
 }
