@@ -33,8 +33,7 @@ namespace NS_NXDevice
         /// </summary>
         public UInt32 nxDBase_GetFile_StartBlockAddress(int idx)
         {
-            UInt32 BlockAddressOf_File = (UInt32)(1000 + idx * 200000);
-            return BlockAddressOf_File;
+            return (UInt32)(NXDevice_Constants.NX_BSA_FILE_ZERO + idx * NXDevice_Constants.mxFile_MaximumBlockCount);
         }
 
 
@@ -60,12 +59,12 @@ namespace NS_NXDevice
             {
                 extenededBytes.Add(byteArray[i]);
             }
-            for (int i = byteArray.Length; i < 512; i++)
+            for (int i = byteArray.Length; i < NXDevice_Constants.BlockByteSize; i++)
             {
                 extenededBytes.Add(0x00);
             }
 
-            nxSendCmd_WriteDataBlock(989, extenededBytes.ToArray());
+            nxSendCmd_WriteDataBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, extenededBytes.ToArray());
         }
 
         /// <summary>
@@ -82,7 +81,7 @@ namespace NS_NXDevice
         public bool nxConfig0_ReadBlock(ref MX_CONFIG_0_STRUCT_ITEM cfg)
         {
             byte[] byteBlockRx = null;
-            int rxByteCount = nxGet_SingleBlock(989, ref byteBlockRx);
+            int rxByteCount = nxGet_SingleBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, ref byteBlockRx);
             if (rxByteCount > 0)
             {
                 MX_CONFIG_0_STRUCT_ITEM cfgRx = NXBufferOverlayHelper<MX_CONFIG_0_STRUCT_ITEM>.ByteArrayToObject(byteBlockRx);
@@ -105,7 +104,7 @@ namespace NS_NXDevice
         public bool NXN_Config0_ReadBlock(ref MX_CONFIG_0_STRUCT_ITEM cfg)
         {
             byte[] byteBlockRx = null;
-            int rxByteCount = nxGet_SingleBlock(989, ref byteBlockRx);
+            int rxByteCount = nxGet_SingleBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, ref byteBlockRx);
             if (rxByteCount > 0)
             {
                 NXNET_CONFIG_0_STRUCT_ITEM cfgRx = NXBufferOverlayHelper<NXNET_CONFIG_0_STRUCT_ITEM>.ByteArrayToObject(byteBlockRx);
@@ -132,7 +131,7 @@ namespace NS_NXDevice
         {
             /* SET DATA BLOCK */
             // #SOLVITRA333ADDR[3:0](512 bytesMax)CrLf */
-            if (bytesPayload.Length > 512)
+            if (bytesPayload.Length > NXDevice_Constants.BlockByteSize)
             {
                 MessageBox.Show("SetDataBlock: > 512 bytes", "ERROR");
             }

@@ -59,7 +59,7 @@ namespace NS_NXDevice
 
             if (!nxBluetoothDeviceInfo.Authenticated)
             {
-                result = BluetoothSecurity.PairRequest(nxBluetoothDeviceInfo.DeviceAddress, "1234");
+                result = BluetoothSecurity.PairRequest(nxBluetoothDeviceInfo.DeviceAddress, NXDevice_Constants.nxBTPairing_Pin);
             }
 
             if (result)
@@ -142,8 +142,7 @@ namespace NS_NXDevice
         /// </summary>
         public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
         {
-            UInt32 FormattedDeviceFirstBlockAddress = 999;
-            nxDBase_SendCmd_GetDataBlock(FormattedDeviceFirstBlockAddress, 1);
+            nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
 
             Thread.Sleep(50);
             if (nxBTClientSocketStream != null && nxWaitForReply(nxBTClient.Client))
@@ -151,7 +150,7 @@ namespace NS_NXDevice
                 /* read the response */
                 int bufferPosition = 0;
                 int receivedDataLen = 0;
-                byte[] byteRx = new byte[512];
+                byte[] byteRx = new byte[NXDevice_Constants.BlockByteSize];
 
                 // Reads until the whole block is in (or nothing more comes for 5 s), then drains
                 // any excess.
@@ -179,7 +178,7 @@ namespace NS_NXDevice
             {
                 fmiList = new List<NX_File_MetaData_Item>();
 
-                for (int fileId = 0; fileId < 20; fileId++)
+                for (int fileId = 0; fileId < NXDevice_Constants.mxFS_MaxFileCount; fileId++)
                 {
                     dataBlockAddress = nxDBase_GetFile_StartBlockAddress(fileId);
 
@@ -190,7 +189,7 @@ namespace NS_NXDevice
                     /* read the response */
                     int bufferPosition = 0;
                     int receivedDataLen = 0;
-                    byte[] byteRx = new byte[512];
+                    byte[] byteRx = new byte[NXDevice_Constants.BlockByteSize];
 
                     while ((bufferPosition < byteRx.Length && nxWaitForReply(nxBTClient.Client)) || nxBTClient.Available > 0)
                     {
@@ -288,7 +287,7 @@ namespace NS_NXDevice
                         // Counts whole 512-byte blocks. Progress is raised only when this count is a
                         // multiple of srp (5), which includes 0 before the first full block. The same
                         // count can be reported by several reads.
-                        blockCountReceived = (int)(nReceived / 512);
+                        blockCountReceived = (int)(nReceived / NXDevice_Constants.BlockByteSize);
                         if ((blockCountReceived % srp) == 0)
                         {
                             OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs { BlockCountReceived = blockCountReceived });

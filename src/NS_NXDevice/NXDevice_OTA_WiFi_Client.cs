@@ -230,16 +230,14 @@ namespace NS_NXDevice
 		//---------------------------------//
 		public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
 		{
-			// Block 999 is the address the device answers with the file-system metadata record.
-			uint dataBlockAddress = 999;
-			nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
+			nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
 			Thread.Sleep(50);
 			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int totalBytesCount_Received = 0;
 				int bytesCount_Received = 0;
 				// One data block; reading goes on, segment by segment, until the whole block is in.
-				byte[] rxBuffer = new byte[512];
+				byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 				
 
 				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
@@ -346,7 +344,7 @@ namespace NS_NXDevice
 			int byteArrayCount = 0;
 			int totalByteCount = 0;
 			
-			byteBlockRx = new byte[512];
+			byteBlockRx = new byte[NXDevice_Constants.BlockByteSize];
 
 			// Reads until the whole block is in, or no more arrives within 5 s.
 			while (byteIterator < byteBlockRx.Length && nxWaitForReply(nxClientSocketStream) && (byteArrayCount = nxClientSocketStream.Available) > 0)
@@ -366,7 +364,7 @@ namespace NS_NXDevice
 				fmiList = new List<NX_File_MetaData_Item>();
 				// Always reads exactly 20 file slots, one 512-byte block each, regardless of how
 				// many are in use.
-				for (int fileListCount = 0; fileListCount < 20; fileListCount++)
+				for (int fileListCount = 0; fileListCount < NXDevice_Constants.mxFS_MaxFileCount; fileListCount++)
 				{
 					uint startBlockAddress = nxDBase_GetFile_StartBlockAddress(fileListCount);
 					nxDBase_SendCmd_GetDataBlock(startBlockAddress, 1);
@@ -374,7 +372,7 @@ namespace NS_NXDevice
 
 					int totalBytesCount_Received = 0;
 					int bytesCount_Received = 0;
-					byte[] rxBuffer = new byte[512];
+					byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 
 					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
 					{
@@ -459,7 +457,7 @@ namespace NS_NXDevice
 						byteBufferSize, SocketFlags.None);
 
 					// Whole 512-byte blocks received so far, e.g. 1300 bytes gives 2.
-					blockCntProgress = nRxDataBytes / 512;
+					blockCntProgress = nRxDataBytes / NXDevice_Constants.BlockByteSize;
 
                     if (blockCntProgress >= blockCountProgressDelim)
                     {

@@ -185,14 +185,13 @@ namespace NS_NXDevice
 		//---------------------------------//
 		public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
 		{
-			uint dataBlockAddress = 999;
-			nxDBase_SendCmd_GetDataBlock(dataBlockAddress, 1);
+			nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
 			Thread.Sleep(50);
 			if (nxWaitForReply(nxBTClientSocketStream))
 			{
 				int totalBytesCount_Received = 0;
 				int bytesCount_Received = 0;
-				byte[] rxBuffer = new byte[512];
+				byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 				
 
 				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
@@ -235,7 +234,7 @@ namespace NS_NXDevice
 			if (nxBTClientSocketStream != null)
 			{
 				fmiList = new List<NX_File_MetaData_Item>();
-				for (int fileListCount = 0; fileListCount < 20; fileListCount++)
+				for (int fileListCount = 0; fileListCount < NXDevice_Constants.mxFS_MaxFileCount; fileListCount++)
 				{
 					uint startBlockAddress = nxDBase_GetFile_StartBlockAddress(fileListCount);
 					nxDBase_SendCmd_GetDataBlock(startBlockAddress, 1);
@@ -243,7 +242,7 @@ namespace NS_NXDevice
 
 					int totalBytesCount_Received = 0;
 					int bytesCount_Received = 0;
-					byte[] rxBuffer = new byte[512];
+					byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 
 					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
 					{
@@ -316,7 +315,7 @@ namespace NS_NXDevice
 				{
 					nRxDataBytes += nxBTClientSocketStream.Receive(multiBlockParameterItem.rxBuffer, nRxDataBytes,
 						byteBufferSize, SocketFlags.None);
-					blockCntProgress = nRxDataBytes / 512;
+					blockCntProgress = nRxDataBytes / NXDevice_Constants.BlockByteSize;
                     // Fires once the whole-block count reaches the current threshold, with the
                     // blocks received so far.
                     if(blockCntProgress >= blockCountProgressDelim_Threshold)

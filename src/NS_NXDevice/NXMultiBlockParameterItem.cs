@@ -25,7 +25,7 @@ namespace NS_NXDevice
             BlockCount = _BlockCount;
             // The buffer holds BlockCount * 512 + 2048 bytes, so 50 blocks gives 27,648. UInt32
             // arithmetic is unchecked by default, so counts above 8,388,607 wrap.
-            Allocate_RxBufferArray(BlockCount * 512);
+            Allocate_RxBufferArray(BlockCount * NXDevice_Constants.BlockByteSize);
 
             // Replaces the 1000 initializer, so the whole range is fetched as one chunk.
             default_GetNBlocks_Count = BlockCount;
@@ -34,12 +34,12 @@ namespace NS_NXDevice
 
         public UInt32 working_GetNBlocks_AsBytes()
         {
-            return working_GetNBlocks * 512;
+            return working_GetNBlocks * NXDevice_Constants.BlockByteSize;
         }
 
         public int Get_ExpectedNumberOfBytes()
         {
-            return (int)working_GetNBlocks * 512;
+            return (int)working_GetNBlocks * NXDevice_Constants.BlockByteSize;
         }
 
 

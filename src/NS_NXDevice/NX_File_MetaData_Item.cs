@@ -26,7 +26,7 @@ namespace NS_NXDevice
         {
             get
             {
-                return this.BlockAddressOf_File + 1;
+                return this.BlockAddressOf_File + NXDevice_Constants.mxFile_WithinFile_DataStartBlock_Offset;
             }
         }
 

@@ -64,10 +64,7 @@ namespace NX_WirelessCommsLIB
  // Database
         public uint nxDBase_GetFile_StartBlockAddress(int idx)
         {
-            UInt32 address;
-
-            address = (UInt32)(1000 + idx * 200000);
-            return address;
+            return (UInt32)(NXDevice_Constants.NX_BSA_FILE_ZERO + idx * NXDevice_Constants.mxFile_MaximumBlockCount);
         }
 
 
@@ -84,11 +81,11 @@ namespace NX_WirelessCommsLIB
                 {
                     cfgBytes.Add(byteConfigBuffer[i]);
                 }
-                for (int i = byteConfigBuffer.Length; i < 512; i++)
+                for (int i = byteConfigBuffer.Length; i < NXDevice_Constants.BlockByteSize; i++)
                 {
                     cfgBytes.Add(0);
                 }
-                nxSendCmd_WriteDataBlock(989u, cfgBytes.ToArray());
+                nxSendCmd_WriteDataBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, cfgBytes.ToArray());
             }
         }
         public virtual int nxGet_Block(UInt32 blockAddress, ref byte[] byteBlockRx)
@@ -98,7 +95,7 @@ namespace NX_WirelessCommsLIB
         public bool nxConfig0_ReadBlock(ref MX_CONFIG_0_STRUCT_ITEM cfg)
         {
             byte[] byteBlock = null;
-            int bytesRead = nxGet_Block(989u, ref byteBlock);
+            int bytesRead = nxGet_Block(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, ref byteBlock);
             if (bytesRead > 0)
             {
                 cfg = NXBufferOverlayHelper<MX_CONFIG_0_STRUCT_ITEM>.ByteArrayToObject(byteBlock);
@@ -113,7 +110,7 @@ namespace NX_WirelessCommsLIB
         /// <param name="bytesPayload"></param>
         public void nxSendCmd_WriteDataBlock(UInt32 BlockAddress, byte[] bytesPayload)
         {
-            if (bytesPayload.Length > 512)
+            if (bytesPayload.Length > NXDevice_Constants.BlockByteSize)
                 MessageBox.Show("SetDataBlock: > 512 bytes", "ERROR");
             else
             {

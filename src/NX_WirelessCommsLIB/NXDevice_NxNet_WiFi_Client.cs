@@ -197,15 +197,11 @@ namespace NX_WirelessCommsLIB
 
         public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
         {
-            // Block 999 matches MX_BA_FILE_SYSTEM_METADATA_BLOCK, the block holding the file
-            // system summary.
-            uint BlockAddress = 999;
             int byteCount = 0;
-            // One 512-byte block.
-            byte[] rxData = new byte[512];
+            byte[] rxData = new byte[NXDevice_Constants.BlockByteSize];
             int available = 0;
 
-            nxDBase_SendCmd_GetDataBlock(BlockAddress, 1);
+            nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
 
             System.Threading.Thread.Sleep(50);
 
@@ -322,7 +318,7 @@ namespace NX_WirelessCommsLIB
             int available = 0;
             int totalBytesReceived = 0;
 
-            byteBlockRx = new byte[512];
+            byteBlockRx = new byte[NXDevice_Constants.BlockByteSize];
 
             // Returns how many bytes actually arrived, less than 512 only if the reply stopped short.
             while (byteCount < byteBlockRx.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
@@ -343,9 +339,8 @@ namespace NX_WirelessCommsLIB
             {
                 fmiList = new List<NX_File_MetaData_Item>();
 
-                // 20 matches mxFS_MaxFileCount; each file's metadata is fetched with its own
-                // one-block request, in order.
-                for (int i = 0; i < 20; i++)
+                // Each file's metadata is fetched with its own one-block request, in order.
+                for (int i = 0; i < NXDevice_Constants.mxFS_MaxFileCount; i++)
                 {
 
                     BlockAddress = nxDBase_GetFile_StartBlockAddress(i);
@@ -356,7 +351,7 @@ namespace NX_WirelessCommsLIB
 
                     int byteCount = 0;
                     int available = 0;
-                    byte[] rxData = new byte[512];
+                    byte[] rxData = new byte[NXDevice_Constants.BlockByteSize];
 
                     while (byteCount < rxData.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
                     {
@@ -459,7 +454,7 @@ namespace NX_WirelessCommsLIB
                         
                             // Example: 2048 bytes received gives progress block 4, counting 512-byte
                             // payload blocks.
-                            progressBlock = (int)(byteCount / 512);
+                            progressBlock = (int)(byteCount / NXDevice_Constants.BlockByteSize);
                             if ( progressBlock >= progressMarkBlock)
                             {
                                 if (OnMultiBlocksAsync_ProgressEvent_Handler != null)

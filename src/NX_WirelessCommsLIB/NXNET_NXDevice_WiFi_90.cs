@@ -218,14 +218,13 @@ namespace NX_WirelessCommsLIB
         /// </summary>
         public override void nxGet_FileSystemMetaData(ref NX_FILE_SYSTEM_METADATA_STRUCT_ITEM fmi)
         {
-            UInt32 metadataBlockAddress = 999;
-            nxDBase_SendCmd_GetDataBlock(metadataBlockAddress, 1);
+            nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
             Thread.Sleep(50);
             if (nxWaitForReply(nxClientSocketStream))
             {
                 int byteBlockCounter = 0;
                 int dataReceived = 0;
-                byte[] byteBlock = new byte[522];
+                byte[] byteBlock = new byte[NXNET_Device_Constants.BlockByteSize];
                 // Reads on, segment by segment, until the whole 522-byte frame is in.
                 while (byteBlockCounter < byteBlock.Length && nxWaitForReply(nxClientSocketStream) && (dataReceived = nxClientSocketStream.Available) > 0)
                 {
@@ -412,8 +411,8 @@ namespace NX_WirelessCommsLIB
             int dataReceived = 0;
             // A fresh buffer always replaces the caller's array, so ref receives a new 522-byte
             // block each call.
-            byteBlockRx = new byte[522];
-            while (totalRxByteCount < 522 && nxWaitForReply(nxClientSocketStream))
+            byteBlockRx = new byte[NXNET_Device_Constants.BlockByteSize];
+            while (totalRxByteCount < NXNET_Device_Constants.BlockByteSize && nxWaitForReply(nxClientSocketStream))
             {
                 if ((dataReceived = nxClientSocketStream.Available) > 0)
                 {
@@ -434,7 +433,7 @@ namespace NX_WirelessCommsLIB
             {
                 List<int> rxList = new List<int>();
                 fmiList = new List<NX_File_MetaData_Item>();
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < NXDevice_Constants.mxFS_MaxFileCount; i++)
                 {
                     UInt32 fileBlockStartAddress = nxDBase_GetFile_StartBlockAddress(i);
                     byte[] byteBlock = null;
@@ -470,7 +469,7 @@ namespace NX_WirelessCommsLIB
             {
                 List<int> rxList = new List<int>();
                 fmiList = new List<NX_File_MetaData_Item>();
-                for (int i = 0; i < 20; i++)
+                for (int i = 0; i < NXDevice_Constants.mxFS_MaxFileCount; i++)
                 {
                     UInt32 fileBlockStartAddress = nxDBase_GetFile_StartBlockAddress(i);
                     nxDBase_SendCmd_GetDataBlock(fileBlockStartAddress, 1);
@@ -480,7 +479,7 @@ namespace NX_WirelessCommsLIB
 
                     int byteBlockCounter = 0;
                     int dataReceived = 0;
-                    byte[] byteBlock = new byte[522];
+                    byte[] byteBlock = new byte[NXNET_Device_Constants.BlockByteSize];
                     while (byteBlockCounter < byteBlock.Length && nxWaitForReply(nxClientSocketStream) && (dataReceived = nxClientSocketStream.Available) > 0)
                     {
                         rxList.Add(dataReceived);
@@ -583,7 +582,7 @@ namespace NX_WirelessCommsLIB
                             byteBlockCounter += nxClientSocketStream.Receive(p.rxBuffer, byteBlockCounter, Math.Min(dataReceived, byteBlock_ExpectedNumberOfBytes - byteBlockCounter), SocketFlags.None);
                             // Converts bytes to whole 512-byte blocks, e.g. 1536 bytes gives 3;
                             // progress counts data bytes only, not any framing.
-                            iCount = byteBlockCounter / 512;
+                            iCount = byteBlockCounter / NXDevice_Constants.BlockByteSize;
                             if (iCount >= tmpPrgs_Interrupt)
                             {
 

@@ -176,7 +176,7 @@ namespace WindowsFormsApp1
         private void buttonGetFileSystemMetaData_Click(object sender, EventArgs e)
         {
 
-            DisplayMessage(string.Format("File System BlockAddress:{0}", 999));
+            DisplayMessage(string.Format("File System BlockAddress:{0}", NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK));
             DisplayMessage("*******************************");
 
             NX_FILE_SYSTEM_METADATA_STRUCT_ITEM nx_FileSystemMetaDataItem = new NX_FILE_SYSTEM_METADATA_STRUCT_ITEM();
@@ -233,7 +233,7 @@ namespace WindowsFormsApp1
             //All files stored START on next BlockAddress
             //Eg LEN FILEITEM is at Address x000
             //Data Block start @ Address  x001
-            UInt32 BlockStartAddress = nx_File_MetaData_item.BlockAddressOf_File + 1;
+            UInt32 BlockStartAddress = nx_File_MetaData_item.BlockAddressOf_File + NXDevice_Constants.mxFile_WithinFile_DataStartBlock_Offset;
             listBoxFileMetaData.Items.Add(string.Format("BlockStartAddress: {0}", BlockStartAddress));
             listBoxFileMetaData.Items.Add(string.Format("BlockCount: {0}", nx_File_MetaData_item.DataBlockCount));
             listBoxFileMetaData.Items.Add(string.Format("FileUsedCount: {0}", nx_File_MetaData_item.FileUsedCount));
