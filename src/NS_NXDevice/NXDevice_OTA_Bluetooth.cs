@@ -265,12 +265,12 @@ namespace NS_NXDevice
             Int32 nExpected = (Int32)multiBlockParameterItem.working_GetNBlocks_AsBytes();
             Int32 nReceived = 0;
 
-            int srp_override = 10;
-            if (multiBlockParameterItem.BlockCount < 250) srp_override = 10;
-            else if (multiBlockParameterItem.BlockCount < 1000) srp_override = 20;
-            else if (multiBlockParameterItem.BlockCount >= 1000) srp_override = 50;
+            int progressReportInterval_ForBlockCount = 10;
+            if (multiBlockParameterItem.BlockCount < 250) progressReportInterval_ForBlockCount = 10;
+            else if (multiBlockParameterItem.BlockCount < 1000) progressReportInterval_ForBlockCount = 20;
+            else if (multiBlockParameterItem.BlockCount >= 1000) progressReportInterval_ForBlockCount = 50;
 
-            int srp = 5;
+            int progressReportInterval = 5;
             int blockCountReceived = 0;
 
             try
@@ -285,10 +285,10 @@ namespace NS_NXDevice
                         // bytes past the expected length.
                         nReceived += nxBTClientSocketStream.Read(multiBlockParameterItem.rxBuffer, nReceived, Math.Min(availableBytes, multiBlockParameterItem.rxBuffer.Length - nReceived));
                         // Counts whole 512-byte blocks. Progress is raised only when this count is a
-                        // multiple of srp (5), which includes 0 before the first full block. The same
-                        // count can be reported by several reads.
+                        // multiple of progressReportInterval (5), which includes 0 before the first full
+                        // block. The same count can be reported by several reads.
                         blockCountReceived = (int)(nReceived / NXDevice_Constants.BlockByteSize);
-                        if ((blockCountReceived % srp) == 0)
+                        if ((blockCountReceived % progressReportInterval) == 0)
                         {
                             OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs { BlockCountReceived = blockCountReceived });
                         }

@@ -33,9 +33,9 @@ namespace NS_NXDevice
         // This keep track of multiple block get parameters that is in play.
 		NXMultiBlockParameterItem multiBlockParameterItem = null;
 
-		Thread BTClient_SocketStreamThread = null;
-		Thread BTClient_Socket_ByteStreamThread = null;
-		Thread BTClient_Deserialize_ByteStreamThread = null;
+		Thread NXDeviceClient_SocketStreamThread = null;
+		Thread NXDeviceClient_Socket_ByteStreamThread = null;
+		Thread NXDeviceClient_Deserialize_ByteStreamThread = null;
 
 		// The following allows the multiple block get to be done asynchronously.
 		public event OnMultiBlocksAsync_CompletedEvent OnMultiBlocksAsync_CompletedEvent_Handler = null;
@@ -411,16 +411,16 @@ namespace NS_NXDevice
 			{
 				multiBlockParameterItem = new NXMultiBlockParameterItem(dataBlockAddress, BlockCount);
 
-				if (BTClient_SocketStreamThread != null)
+				if (NXDeviceClient_SocketStreamThread != null)
 				{
 					// Thread.Abort ends a previous transfer mid-stream; its unread bytes stay on
 					// the socket and are taken as the start of the new transfer.
-					BTClient_SocketStreamThread.Abort();
-					BTClient_SocketStreamThread = null;
+					NXDeviceClient_SocketStreamThread.Abort();
+					NXDeviceClient_SocketStreamThread = null;
 				}
 
-				BTClient_SocketStreamThread = new Thread(new ThreadStart(NXDeviceStreamingThread));
-				BTClient_SocketStreamThread.Start();
+				NXDeviceClient_SocketStreamThread = new Thread(new ThreadStart(NXDeviceStreamingThread));
+				NXDeviceClient_SocketStreamThread.Start();
 
 				nxDBase_SendCmd_GetDataBlock(multiBlockParameterItem.dataBlock_StartAddress, multiBlockParameterItem.BlockCount);
 			}

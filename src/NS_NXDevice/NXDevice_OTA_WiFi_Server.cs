@@ -25,13 +25,13 @@ namespace NS_NXDevice
 		// This object can also Send and Receive dat via the async method.
 		//Any incomming data will be appended to an internal buffer that is owned by
 		// Socket object.
-		Socket nxBTClientSocketStream = null;
+		Socket nxClientSocketStream = null;
 		public bool isError = false;
 
         // This keep track of multiple block get parameters that is in play.
 		NXMultiBlockParameterItem multiBlockParameterItem = null;
 
-		Thread BTClient_SocketStreamThread = null;
+		Thread NXDeviceClient_SocketStreamThread = null;
 
 		// The following allows the multiple block get to be done asynchronously.
 		public event OnMultiBlocksAsync_CompletedEvent OnMultiBlocksAsync_CompletedEvent_Handler = null;
@@ -63,10 +63,10 @@ namespace NS_NXDevice
 				asyncSocketlistener.Dispose();
 				asyncSocketlistener = null;
 			}
-			if (nxBTClientSocketStream != null)
+			if (nxClientSocketStream != null)
 			{
-				nxBTClientSocketStream.Close();
-				nxBTClientSocketStream = null;
+				nxClientSocketStream.Close();
+				nxClientSocketStream = null;
 			}
 		}
 		public void ServerStart()
@@ -85,21 +85,21 @@ namespace NS_NXDevice
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);
 
                 // Create a TCP/IP socket, closing any earlier one.  
-                if (nxBTClientSocketStream != null)
-                    nxBTClientSocketStream.Close();
+                if (nxClientSocketStream != null)
+                    nxClientSocketStream.Close();
                 isError = false;
-                nxBTClientSocketStream = new Socket(AddressFamily.InterNetwork,
+                nxClientSocketStream = new Socket(AddressFamily.InterNetwork,
                     SocketType.Stream, ProtocolType.Tcp);
 
-                nxBTClientSocketStream.ReceiveBufferSize = 8192;
-                nxBTClientSocketStream.SendBufferSize = 8192;
+                nxClientSocketStream.ReceiveBufferSize = 8192;
+                nxClientSocketStream.SendBufferSize = 8192;
 
 				// Connect the socket to the remote endpoint. Catch any errors.    
 				try
 				{
-					nxBTClientSocketStream.Connect(remoteEP);
+					nxClientSocketStream.Connect(remoteEP);
 
-					Console.WriteLine("Socket connected to {0}", nxBTClientSocketStream.RemoteEndPoint.ToString());
+					Console.WriteLine("Socket connected to {0}", nxClientSocketStream.RemoteEndPoint.ToString());
 				}
 				catch (ArgumentNullException ane)
 				{
@@ -135,7 +135,7 @@ namespace NS_NXDevice
 			try
 			{ 
 				// Send the data to the remote device.
-				nxBTClientSocketStream.BeginSend(byteData, 0, byteData.Length, 0,new AsyncCallback(SendCallback),nxBTClientSocketStream);
+				nxClientSocketStream.BeginSend(byteData, 0, byteData.Length, 0,new AsyncCallback(SendCallback),nxClientSocketStream);
 			}
 			catch (SocketException se)
 			{
@@ -187,17 +187,17 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_GetDataBlock(NXDevice_Constants.MX_BA_FILE_SYSTEM_METADATA_BLOCK, 1);
 			Thread.Sleep(50);
-			if (nxWaitForReply(nxBTClientSocketStream))
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int totalBytesCount_Received = 0;
 				int bytesCount_Received = 0;
 				byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 				
 
-				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
+				while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
 				{
 					bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
-					totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
+					totalBytesCount_Received += nxClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
 						bytesCount_Received, SocketFlags.None);
 
 				}
@@ -210,7 +210,7 @@ namespace NS_NXDevice
 		{
 			nxDBase_SendCmd_GetFirmwareVersion();
 			Thread.Sleep(50);
-			if (nxWaitForReply(nxBTClientSocketStream))
+			if (nxWaitForReply(nxClientSocketStream))
 			{
 				int nRxDataBytes = 0;
 				int byteArrayLen = 0;
@@ -218,10 +218,10 @@ namespace NS_NXDevice
 				// the next request's reply.
 				byte[] rxBuffer = new byte[64];
 
-				while ((byteArrayLen = nxBTClientSocketStream.Available) > 0 && nRxDataBytes < rxBuffer.Length)
+				while ((byteArrayLen = nxClientSocketStream.Available) > 0 && nRxDataBytes < rxBuffer.Length)
 				{
 					byteArrayLen = Math.Min(byteArrayLen, rxBuffer.Length - nRxDataBytes);
-					nRxDataBytes += nxBTClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
+					nRxDataBytes += nxClientSocketStream.Receive(rxBuffer, nRxDataBytes, byteArrayLen, SocketFlags.None);
 				}
 
 				msg = Encoding.ASCII.GetString(rxBuffer, 0, nRxDataBytes);
@@ -231,7 +231,7 @@ namespace NS_NXDevice
 
 		public override void nxGet_FileList_MetaData(ref List<NX_File_MetaData_Item> fmiList)
 		{
-			if (nxBTClientSocketStream != null)
+			if (nxClientSocketStream != null)
 			{
 				fmiList = new List<NX_File_MetaData_Item>();
 				for (int fileListCount = 0; fileListCount < NXDevice_Constants.mxFS_MaxFileCount; fileListCount++)
@@ -244,10 +244,10 @@ namespace NS_NXDevice
 					int bytesCount_Received = 0;
 					byte[] rxBuffer = new byte[NXDevice_Constants.BlockByteSize];
 
-					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream) && (bytesCount_Received = nxBTClientSocketStream.Available) > 0)
+					while (totalBytesCount_Received < rxBuffer.Length && nxWaitForReply(nxClientSocketStream) && (bytesCount_Received = nxClientSocketStream.Available) > 0)
 					{
 						bytesCount_Received = Math.Min(bytesCount_Received, rxBuffer.Length - totalBytesCount_Received);
-						totalBytesCount_Received += nxBTClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
+						totalBytesCount_Received += nxClientSocketStream.Receive(rxBuffer, totalBytesCount_Received,
 							bytesCount_Received, SocketFlags.None);
 					}
 
@@ -272,14 +272,14 @@ namespace NS_NXDevice
 		}
 		public void nxGet_MultiBlocksAsync(uint dataBlockAddress, uint BlockCount)
 		{
-			if (nxBTClientSocketStream != null)
+			if (nxClientSocketStream != null)
 			{
 				multiBlockParameterItem = new NXMultiBlockParameterItem(dataBlockAddress, BlockCount);
 
 				// Any previous streaming thread is not stopped, so two threads can read the same
 				// socket and split the data between them.
-				BTClient_SocketStreamThread = new Thread(new ThreadStart(NXDeviceStreamingThread));
-				BTClient_SocketStreamThread.Start();
+				NXDeviceClient_SocketStreamThread = new Thread(new ThreadStart(NXDeviceStreamingThread));
+				NXDeviceClient_SocketStreamThread.Start();
 
 				nxDBase_SendCmd_GetDataBlock(dataBlockAddress, BlockCount);
 			}
@@ -308,12 +308,12 @@ namespace NS_NXDevice
 			int blockCntProgress = 0;
 
 			// Loop this thread until all the data has been received, or none comes for 5 s....
-			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length && nxWaitForReply(nxBTClientSocketStream))
+			while (nRxDataBytes < expectedNumberOf_BytesToBeReceived && nRxDataBytes < multiBlockParameterItem.rxBuffer.Length && nxWaitForReply(nxClientSocketStream))
 			{
-				byteBufferSize = Math.Min(nxBTClientSocketStream.Available, multiBlockParameterItem.rxBuffer.Length - nRxDataBytes);
+				byteBufferSize = Math.Min(nxClientSocketStream.Available, multiBlockParameterItem.rxBuffer.Length - nRxDataBytes);
 				if (byteBufferSize > 0)
 				{
-					nRxDataBytes += nxBTClientSocketStream.Receive(multiBlockParameterItem.rxBuffer, nRxDataBytes,
+					nRxDataBytes += nxClientSocketStream.Receive(multiBlockParameterItem.rxBuffer, nRxDataBytes,
 						byteBufferSize, SocketFlags.None);
 					blockCntProgress = nRxDataBytes / NXDevice_Constants.BlockByteSize;
                     // Fires once the whole-block count reaches the current threshold, with the

@@ -115,17 +115,17 @@ namespace NX_WirelessCommsLIB
             else
             {
                 byte[] byteBlockAddress = BitConverter.GetBytes(BlockAddress);
-                List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x33, 0x33, 0x33, 0xFF, byteBlockAddress[0], 
+                List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x33, 0x33, 0x33, 0xFF, byteBlockAddress[0], 
                                                                                                     byteBlockAddress[1],
                                                                                                     byteBlockAddress[2], 
                                                                                                     byteBlockAddress[3] };
                 for (int i = 0; i < bytesPayload.Length; i++)
                 {
-                    API.Add(bytesPayload[i]);
+                    commandBytes.Add(bytesPayload[i]);
                 }
-                API.Add(0x0D);
-                API.Add(0x0A);
-                nxSendBytes(API.ToArray());
+                commandBytes.Add(0x0D);
+                commandBytes.Add(0x0A);
+                nxSendBytes(commandBytes.ToArray());
             }
         }
         /// <summary>
@@ -137,7 +137,7 @@ namespace NX_WirelessCommsLIB
         {
             byte[] byteBlockAddress = BitConverter.GetBytes(BlockAddress);
             byte[] byteBlockCount = BitConverter.GetBytes(BlockCount);
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x32, 0x32, 0x32, 0x10,
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x32, 0x32, 0x32, 0x10,
                                                                             byteBlockAddress[0], byteBlockAddress[1],
         
                                                                             byteBlockAddress[2], byteBlockAddress[3],
@@ -146,13 +146,13 @@ namespace NX_WirelessCommsLIB
         
                                                                             byteBlockCount[2], byteBlockCount[3],
                                                                             0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            nxSendBytes(commandBytes.ToArray());
         }
         public void nxDBase_SendCmd_GetDataBlockDummy(UInt32 BlockAddress, UInt32 BlockCount)
         {
             byte[] byteBlockAddress = BitConverter.GetBytes(BlockAddress);
             byte[] byteBlockCount = BitConverter.GetBytes(BlockCount);
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x32, 0x32, 0x33, 0x10,
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x32, 0x32, 0x33, 0x10,
                                                                             byteBlockAddress[0], byteBlockAddress[1],
         
                                                                             byteBlockAddress[2], byteBlockAddress[3],
@@ -161,38 +161,38 @@ namespace NX_WirelessCommsLIB
         
                                                                             byteBlockCount[2], byteBlockCount[3],
                                                                             0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            nxSendBytes(commandBytes.ToArray());
         }
         public void nxDBase_SendCmd_GetFirmwareVersion()
         {
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x31, 0x31, 0x00, 0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x31, 0x31, 0x00, 0x0D, 0x0A};
+            nxSendBytes(commandBytes.ToArray());
         }
         public void nxDBase_SendCmd_Format_SdCard()
         {
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x30, 0x31, 0x30, 0x00, 0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x30, 0x31, 0x30, 0x00, 0x0D, 0x0A};
+            nxSendBytes(commandBytes.ToArray());
         }
         /// <summary>
         /// SOLVITRA Command: Client Request to Set the Node Device to Streaming Data Mode
         /// </summary>
         public void nxDBase_SendCmd_SetDataMode()
         {
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x33, 0x30, 0x00, 0x0D, 0x0A }; 
-            nxSendBytes(API.ToArray());
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x33, 0x30, 0x00, 0x0D, 0x0A }; 
+            nxSendBytes(commandBytes.ToArray());
         }
         /// <summary>
         /// SOLVITRA Command: Client Request to Set the Node Device to Command Line Mode
         /// </summary>
         public void nxDBase_SendCmd_SetCmdMode()
         {
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x32, 0x30, 0x00, 0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x31, 0x32, 0x30, 0x00, 0x0D, 0x0A};
+            nxSendBytes(commandBytes.ToArray());
         }
         public void nxDBase_SendCmd_ClientStop()
         {
-            List<byte> API = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x39, 0x38, 0x30, 0x00, 0x0D, 0x0A};
-            nxSendBytes(API.ToArray());
+            List<byte> commandBytes = new List<byte>() { 0x24, 0x4D, 0x54, 0x58, 0x39, 0x38, 0x30, 0x00, 0x0D, 0x0A};
+            nxSendBytes(commandBytes.ToArray());
         }
 
         public void nxDBase_GetSingleBlock(UInt32 BlockAddress)

@@ -327,7 +327,7 @@ namespace NX_WirelessCommsLIB
             }
         }
 
-        public override void nxGet_FirmwareVersion(ref string _firmeWareVersion)
+        public override void nxGet_FirmwareVersion(ref string _firmwareVersion)
         {
             nxDBase_SendCmd_GetFirmwareVersion();
             Thread.Sleep(50);
@@ -341,7 +341,7 @@ namespace NX_WirelessCommsLIB
                     byteBlockCounter += nxClientSocketStream.Receive(byteBlock, byteBlockCounter, Math.Min(dataReceived, byteBlock.Length - byteBlockCounter), SocketFlags.None);
                 }
                 NXNET_MSG_NAME_VALUE_PAIR item = new NXNET_MSG_NAME_VALUE_PAIR(byteBlock);
-                _firmeWareVersion = item.Value;
+                _firmwareVersion = item.Value;
             }
         }
 
@@ -547,9 +547,9 @@ namespace NX_WirelessCommsLIB
         private void NXDevice_SDCard_ReadBlocks_Thread()
         {
             // One tick is 100 ns, so 50,000,000 ticks = 5 s of silence.
-            long iTime_Out = 50 * 1000 * 1000; // 5 seconds (in ticks)
+            long ticksMaximumTimeout = 50 * 1000 * 1000; // 5 seconds (in ticks)
 
-            long nsTimeDelta = 0;
+            long ticksElapsed = 0;
             DateTime ndTimeLastRx = DateTime.Now;
 
             bool timeout = false;
@@ -562,14 +562,14 @@ namespace NX_WirelessCommsLIB
                 int byteBlock_ExpectedNumberOfBytes = Math.Min(p.Get_ExpectedNumberOfBytes(), p.rxBuffer.Length);
                 // Progress fires about every 1% of blocks; below 100 blocks this is 0, so every
                 // received segment raises progress.
-                int tmp_Receive_Increment = ((int)p.BlockCount) / 100;
-                int tmpPrgs_Interrupt = tmp_Receive_Increment;
+                int progressStepBlock = ((int)p.BlockCount) / 100;
+                int progressMarkBlock = progressStepBlock;
 
                 nxDBase_SendCmd_GetDataBlock(p.dataBlock_StartAddress, p.BlockCount);
                 // The timeout counts from the request send and restarts on each received chunk, so
                 // it measures silence, not total duration.
                 ndTimeLastRx = DateTime.Now;
-                int iCount = 0;
+                int progressBlock = 0;
                 try
                 {
                     // Busy-polls Available without sleeping, keeping one core busy for the whole
@@ -582,21 +582,21 @@ namespace NX_WirelessCommsLIB
                             byteBlockCounter += nxClientSocketStream.Receive(p.rxBuffer, byteBlockCounter, Math.Min(dataReceived, byteBlock_ExpectedNumberOfBytes - byteBlockCounter), SocketFlags.None);
                             // Converts bytes to whole 512-byte blocks, e.g. 1536 bytes gives 3;
                             // progress counts data bytes only, not any framing.
-                            iCount = byteBlockCounter / NXDevice_Constants.BlockByteSize;
-                            if (iCount >= tmpPrgs_Interrupt)
+                            progressBlock = byteBlockCounter / NXDevice_Constants.BlockByteSize;
+                            if (progressBlock >= progressMarkBlock)
                             {
 
-                                OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = iCount });
+                                OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs() { BlockCountReceived = progressBlock });
                                 // Advancing by a fixed step means one large chunk that crosses several
                                 // steps still raises only one event.
-                                tmpPrgs_Interrupt += tmp_Receive_Increment;
+                                progressMarkBlock += progressStepBlock;
                             }
                             ndTimeLastRx = DateTime.Now;
                         }
                         else
                         {
-                            nsTimeDelta = DateTime.Now.Ticks - ndTimeLastRx.Ticks;
-                            if (nsTimeDelta > iTime_Out)
+                            ticksElapsed = DateTime.Now.Ticks - ndTimeLastRx.Ticks;
+                            if (ticksElapsed > ticksMaximumTimeout)
                             {
                                 timeout = true;
                                 break;

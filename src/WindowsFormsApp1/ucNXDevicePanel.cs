@@ -127,12 +127,12 @@ namespace WindowsFormsApp1
 
         private void buttonGetFirmwareVersion_Click(object sender, EventArgs e)
         {
-            string fwVerison = "";
+            string fwVersion = "";
             
             if(nxDeviceWiFi != null)
-                nxDeviceWiFi.nxGet_FirmwareVersion(ref fwVerison);
+                nxDeviceWiFi.nxGet_FirmwareVersion(ref fwVersion);
 
-            DisplayMessage(fwVerison);
+            DisplayMessage(fwVersion);
         }
 
         private void NXDevice_Format_Sd_Card_Click(object sender, EventArgs e)
@@ -141,24 +141,24 @@ namespace WindowsFormsApp1
             // Anything other than Yes leaves the card untouched.
             if (result == DialogResult.Yes)
             {
-                string fwVerison = "";
+                string status = "";
      
                 if (nxDeviceWiFi != null)
-                    nxDeviceWiFi.nxFormat_SdCard(ref fwVerison);
+                    nxDeviceWiFi.nxFormat_SdCard(ref status);
 
-                DisplayMessage(fwVerison);
+                DisplayMessage(status);
             }
 
         }
 
         private void buttonSetCmdMode_Click(object sender, EventArgs e)
         {
-            string fwVerison = "";
+            string status = "";
 
             if (nxDeviceWiFi != null)
-                nxDeviceWiFi.nxDevice_Set_Cmd_Mode(ref fwVerison);
+                nxDeviceWiFi.nxDevice_Set_Cmd_Mode(ref status);
 
-            DisplayMessage(fwVerison);
+            DisplayMessage(status);
 
 
         }
@@ -287,13 +287,13 @@ namespace WindowsFormsApp1
             // 8192. The division is on doubles, so a zero elapsed time gives an infinite rate
             // instead of throwing.
             TimeSpan ts = (TimeSpan)(dtEnd - dtStart);
-            Double msTs = ts.TotalSeconds;
+            Double elapsedSeconds = ts.TotalSeconds;
 
-            str += string.Format(" TimeSpan: {0:0.00} mSec\r\n", msTs);
+            str += string.Format(" TimeSpan: {0:0.00} mSec\r\n", elapsedSeconds);
 
             Double lenBytes = mxDataItem.byteData.Length;
             str += string.Format(" Count:{0}", lenBytes);
-            str += string.Format(" Rate:{0:0}", lenBytes / msTs);
+            str += string.Format(" Rate:{0:0}", lenBytes / elapsedSeconds);
 
             // The completion event can arrive off the UI thread, so the controls must be updated
             // through Invoke.
@@ -376,14 +376,14 @@ namespace WindowsFormsApp1
 
         private void buttonGetVersion_Click(object sender, EventArgs e)
         {
-            string fwVerison = "";
+            string fwVersion = "";
 
             // Send commands only on an open connection. Otherwise report the problem in the
             // hotspot list.
             if (client != null && client.IsConnected())
             {
-                client.nxGet_FirmwareVersion(ref fwVerison);
-                DisplayMessageHotSpot(fwVerison);
+                client.nxGet_FirmwareVersion(ref fwVersion);
+                DisplayMessageHotSpot(fwVersion);
             }
             else
             {
