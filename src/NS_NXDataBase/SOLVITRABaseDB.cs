@@ -55,7 +55,7 @@ namespace NS_NXDataBase
             {
                 // The table name comes from T's mapping, so the count reads the same table that
                 // CreateTable built.
-                var tableInfo = db.GetMapping(typeof(T)); ;
+                var tableInfo = db.GetMapping(typeof(T));
 
                 var query = string.Format("select count(*) from " + tableInfo.TableName);
 

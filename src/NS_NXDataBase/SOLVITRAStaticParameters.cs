@@ -38,7 +38,7 @@ namespace NS_NXDataBase
         /// </summary>
         public static string GetAppDBFilename()
         {
-            return "SOLVITRAAppDB" + "." + MTXDB_Extension; ;
+            return "SOLVITRAAppDB" + "." + MTXDB_Extension;
         }
 
     }

@@ -142,7 +142,7 @@ namespace NS_NXDevice
                     DispatchServerMsg("Logging IN NXDevice");
                     deviceState.deviceMAC_ADDRESS = firstMsg.Substring(12).Trim();
                     deviceState.sotState = StateObject.SOType.Producer;
-                    DispatchServerMsg(string.Format("Finding IRun_2_ClientLink", new object[] { }));
+                    DispatchServerMsg("Finding IRun_2_ClientLink");
                     
                     Send(remoteClientSocket,"OK");
                 }

@@ -287,7 +287,7 @@ namespace NS_NXDevice
                         // Counts whole 512-byte blocks. Progress is raised only when this count is a
                         // multiple of progressReportInterval (5), which includes 0 before the first full
                         // block. The same count can be reported by several reads.
-                        blockCountReceived = (int)(nReceived / NXDevice_Constants.BlockByteSize);
+                        blockCountReceived = nReceived / NXDevice_Constants.BlockByteSize;
                         if ((blockCountReceived % progressReportInterval) == 0)
                         {
                             OnMultiBlocksAsync_ProgressEvent_Handler?.Invoke(this, new OnMultiBlocksAsync_ProgressEventArgs { BlockCountReceived = blockCountReceived });

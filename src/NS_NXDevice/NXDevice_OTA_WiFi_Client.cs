@@ -115,7 +115,6 @@ namespace NS_NXDevice
 			{
                 // Create an IP Address Encoding    
                 IPAddress ipAddress = System.Net.IPAddress.Parse(nxIPAddress);
-                byte[] localhostAsBytes = ipAddress.GetAddressBytes();
 
                 // Establish the remote endpoint for the socket.    
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);
@@ -137,10 +136,6 @@ namespace NS_NXDevice
 				try
 				{
 					nxClientSocketStream.Connect(remoteEP);
-
-					// Only the value is read here; a failed connect ends in one of the catch
-					// blocks below instead.
-					bool isConnected = nxClientSocketStream.Connected;
 
 					Console.WriteLine("Socket connected to {0}", nxClientSocketStream.RemoteEndPoint.ToString());
 				}
@@ -342,7 +337,6 @@ namespace NS_NXDevice
 
 			int byteIterator = 0;
 			int byteArrayCount = 0;
-			int totalByteCount = 0;
 			
 			byteBlockRx = new byte[NXDevice_Constants.BlockByteSize];
 
@@ -351,10 +345,9 @@ namespace NS_NXDevice
 			{
 				byteArrayCount = Math.Min(byteArrayCount, byteBlockRx.Length - byteIterator);
 				byteIterator += nxClientSocketStream.Receive(byteBlockRx, byteIterator, byteArrayCount, SocketFlags.None);
-				totalByteCount = byteIterator;
 			}
 
-			return totalByteCount;
+			return byteIterator;
 
 		}
 		public override void nxGet_FileList_MetaData(ref List<NX_File_MetaData_Item> fmiList)

@@ -79,7 +79,6 @@ namespace NS_NXDevice
 			{
                 // Create an IP Address Encoding    
                 IPAddress ipAddress = System.Net.IPAddress.Parse(nxIPAddress);
-                byte[] localhostAsBytes = ipAddress.GetAddressBytes();
 
                 // Establish the remote endpoint for the socket.    
                 IPEndPoint remoteEP = new IPEndPoint(ipAddress, portNumber);

@@ -74,12 +74,10 @@ namespace NS_NXDevice
             
             try
             {
-            String content = string.Empty;
                // Read data from the remote device.
                 bytesToRead = workSocket.EndReceive(ar);
                 sb.Clear();
                 sb.Append(Encoding.ASCII.GetString(buffer, byteCount, bytesToRead));
-                content = sb.ToString();
                 byteCount += bytesToRead;
 
                 // Nothing read means the device closed the connection.

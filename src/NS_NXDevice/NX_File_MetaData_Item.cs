@@ -64,7 +64,7 @@ namespace NS_NXDevice
         public string NXGet_Session_DateTime_At_TimeZone_ToString(TimeZoneInfo tzi)
         {
             DateTime dt = NXGet_Session_DateTime_At_TimeZone(tzi);
-            return $"{dt.Year:00}/{dt.Month:00}/{dt.Day:00} {dt.Hour:00}:{dt.Minute:00}:{dt.Second:00}"; ;
+            return $"{dt.Year:00}/{dt.Month:00}/{dt.Day:00} {dt.Hour:00}:{dt.Minute:00}:{dt.Second:00}";
         }
 
         public override string ToString()

@@ -94,7 +94,6 @@ namespace NX_WirelessCommsLIB
             try
             {
                 var ipAddress = IPAddress.Parse(nxIPAddress);
-                var bytes = ipAddress.GetAddressBytes();
 
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, portNumber);
 
@@ -114,7 +113,6 @@ namespace NX_WirelessCommsLIB
                 try
                 {
                     nxClientSocketStream.Connect(ipEndPoint);
-                    bool connectionIsOkay = nxClientSocketStream.Connected;
 
                     Console.WriteLine("Socket connected to {0}", nxClientSocketStream.RemoteEndPoint.ToString());
                 }
@@ -316,19 +314,16 @@ namespace NX_WirelessCommsLIB
 
             int byteCount = 0;
             int available = 0;
-            int totalBytesReceived = 0;
 
             byteBlockRx = new byte[NXDevice_Constants.BlockByteSize];
 
             // Returns how many bytes actually arrived, less than 512 only if the reply stopped short.
             while (byteCount < byteBlockRx.Length && nxWaitForReply(nxClientSocketStream) && (available = nxClientSocketStream.Available) > 0)
             {
-                int received = nxClientSocketStream.Receive(byteBlockRx, byteCount, Math.Min(available, byteBlockRx.Length - byteCount), SocketFlags.None);
-                totalBytesReceived += received;
-                byteCount += received;
+                byteCount += nxClientSocketStream.Receive(byteBlockRx, byteCount, Math.Min(available, byteBlockRx.Length - byteCount), SocketFlags.None);
             }
 
-            return (totalBytesReceived);
+            return byteCount;
         }
 
         public override void nxGet_FileList_MetaData(ref List<NX_File_MetaData_Item> fmiList)
@@ -454,7 +449,7 @@ namespace NX_WirelessCommsLIB
                         
                             // Example: 2048 bytes received gives progress block 4, counting 512-byte
                             // payload blocks.
-                            progressBlock = (int)(byteCount / NXDevice_Constants.BlockByteSize);
+                            progressBlock = byteCount / NXDevice_Constants.BlockByteSize;
                             if ( progressBlock >= progressMarkBlock)
                             {
                                 if (OnMultiBlocksAsync_ProgressEvent_Handler != null)

@@ -16,7 +16,7 @@ namespace NX_WirelessCommsLIB
         }
         private void Get_Msg()
         {
-            string nvPair = System.Text.Encoding.UTF8.GetString(byteArrayMsg, 6, (int)byteArrayMsg[4]);
+            string nvPair = System.Text.Encoding.UTF8.GetString(byteArrayMsg, 6, byteArrayMsg[4]);
             string[] strNVPair = nvPair.Split(new char[] { '=' }, 2);
             Name = strNVPair[0];
             Value = strNVPair.Length > 1 ? strNVPair[1] : "";

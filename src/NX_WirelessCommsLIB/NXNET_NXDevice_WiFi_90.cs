@@ -104,7 +104,6 @@ namespace NX_WirelessCommsLIB
             try
             {
                 IPAddress ipAddress = IPAddress.Parse(nxIPAddress);
-                var ipAddressNumberArray = ipAddress.GetAddressBytes();
                 IPEndPoint endPoint = new IPEndPoint(ipAddress, portNumber);
 
                 // Any existing socket is shut down and dropped first, so only one connection is
@@ -126,7 +125,6 @@ namespace NX_WirelessCommsLIB
                 try
                 {
                     nxClientSocketStream.Connect(endPoint);
-                    bool isConnected = nxClientSocketStream.Connected;
                     Console.WriteLine("Socket connected to {0}", nxClientSocketStream.RemoteEndPoint.ToString());
                 }
                 catch (ArgumentNullException ane)
@@ -407,7 +405,6 @@ namespace NX_WirelessCommsLIB
             nxDBase_SendCmd_GetDataBlock(blockAddress, 1);
             Thread.Sleep(50);
 
-            totalRxByteCount = 0;
             int dataReceived = 0;
             // A fresh buffer always replaces the caller's array, so ref receives a new 522-byte
             // block each call.
@@ -431,7 +428,6 @@ namespace NX_WirelessCommsLIB
         {
             if (nxClientSocketStream != null)
             {
-                List<int> rxList = new List<int>();
                 fmiList = new List<NX_File_MetaData_Item>();
                 for (int i = 0; i < NXDevice_Constants.mxFS_MaxFileCount; i++)
                 {

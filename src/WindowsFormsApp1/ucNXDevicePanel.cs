@@ -239,8 +239,6 @@ namespace WindowsFormsApp1
             listBoxFileMetaData.Items.Add(string.Format("FileUsedCount: {0}", nx_File_MetaData_item.FileUsedCount));
 
 
-            UInt32 numBlocksToGet = nx_File_MetaData_item.DataBlockCount;
-
             if (nxDeviceWiFi != null)
             {
 
@@ -286,7 +284,7 @@ namespace WindowsFormsApp1
             // The rate is bytes per elapsed second. For example, 4096 bytes over 0.50 s gives
             // 8192. The division is on doubles, so a zero elapsed time gives an infinite rate
             // instead of throwing.
-            TimeSpan ts = (TimeSpan)(dtEnd - dtStart);
+            TimeSpan ts = dtEnd - dtStart;
             Double elapsedSeconds = ts.TotalSeconds;
 
             str += string.Format(" TimeSpan: {0:0.00} mSec\r\n", elapsedSeconds);
