@@ -315,15 +315,15 @@ namespace NS_NXDevice
         #region Utilities
         public void Dispose()
         {
-            foreach (StateObject stateobect in stateObjectList)
+            foreach (StateObject stateObject in stateObjectList)
             {
-                if (stateobect.workSocket != null)
+                if (stateObject.workSocket != null)
                 {
-                    stateobect.workSocket.Shutdown(SocketShutdown.Both);
-                    stateobect.workSocket.Close();
+                    stateObject.workSocket.Shutdown(SocketShutdown.Both);
+                    stateObject.workSocket.Close();
                 }
-                stateobect.Dispose(); stateobect.buffer = null;
-                stateobect.sb = null; stateobect.workSocket = null;
+                stateObject.Dispose(); stateObject.buffer = null;
+                stateObject.sb = null; stateObject.workSocket = null;
             }
             stateObjectList.Clear();
         }

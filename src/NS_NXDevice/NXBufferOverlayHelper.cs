@@ -16,18 +16,18 @@ namespace NS_NXDevice
                 throw new ArgumentException("Buffer is smaller than the target structure.", "buffer");
             
             //Create a new buffer array 
-            byte[] Cutrefinedarry = new byte[structureBufferSize];
+            byte[] structureBytes = new byte[structureBufferSize];
             
             // Pull out the data 
-            Buffer.BlockCopy(buffer, offset + 4, Cutrefinedarry, 0, structureBufferSize); //4 == empty 32bits to account for command overhead for SPI.
+            Buffer.BlockCopy(buffer, offset + 4, structureBytes, 0, structureBufferSize); //4 == empty 32bits to account for command overhead for SPI.
 
             //put the structure into a pinned object
-            GCHandle handle = GCHandle.Alloc(Cutrefinedarry, GCHandleType.Pinned);
-            T stuff = default(T);
+            GCHandle handle = GCHandle.Alloc(structureBytes, GCHandleType.Pinned);
+            T structure = default(T);
             try
             {
                 //Convert !
-                stuff = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
+                structure = (T)Marshal.PtrToStructure(handle.AddrOfPinnedObject(), typeof(T));
             }
             finally
             {
@@ -36,7 +36,7 @@ namespace NS_NXDevice
             }
 
             //Return
-            return stuff;
+            return structure;
         }
 
         public static T ByteArrayToObject(byte[] b)

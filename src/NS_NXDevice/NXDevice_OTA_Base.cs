@@ -54,17 +54,17 @@ namespace NS_NXDevice
             cfg.BlockLabel = "Config_0";
 
             byte[] byteArray = NXBufferOverlayHelper<MX_CONFIG_0_STRUCT_ITEM>.ObjectToByteArray(cfg);
-            List<byte> extenededBytes = new List<byte>();
+            List<byte> extendedBytes = new List<byte>();
             for (int i = 0; i < byteArray.Length; i++)
             {
-                extenededBytes.Add(byteArray[i]);
+                extendedBytes.Add(byteArray[i]);
             }
             for (int i = byteArray.Length; i < NXDevice_Constants.BlockByteSize; i++)
             {
-                extenededBytes.Add(0x00);
+                extendedBytes.Add(0x00);
             }
 
-            nxSendCmd_WriteDataBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, extenededBytes.ToArray());
+            nxSendCmd_WriteDataBlock(NXDevice_Constants.MX_BA_CONFIG_0_BLOCK, extendedBytes.ToArray());
         }
 
         /// <summary>
